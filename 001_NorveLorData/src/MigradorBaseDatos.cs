@@ -22,7 +22,7 @@ public sealed class MigradorBaseDatos
     /// <summary>Asegura que la base de datos exista y tenga el esquema aplicado.</summary>
     public static async Task PrepararAsync(ConfiguracionBaseDatos cfg, CancellationToken ct)
     {
-        if (cfg.Proveedor == ProveedorBaseDatos.SQLite)
+        if (cfg.Proveedor == ProveedorBaseDatos.Sqlite)
         {
             // A relative DataSource resolves against the current directory. SQLite creates a
             // missing file but not its missing folders.
@@ -43,7 +43,7 @@ public sealed class MigradorBaseDatos
     {
         try
         {
-            if (cfg.Proveedor == ProveedorBaseDatos.SQLite)
+            if (cfg.Proveedor == ProveedorBaseDatos.Sqlite)
             {
                 var ruta = new SqliteConnectionStringBuilder(cfg.Conexion).DataSource;
                 var carpeta = Path.GetDirectoryName(Path.GetFullPath(ruta));
@@ -52,11 +52,11 @@ public sealed class MigradorBaseDatos
                     // Checking whether the folder can be created actually creates it.
                     return Directory.Exists(carpeta) || CarpetaCreable(carpeta)
                         ? new ResultadoBaseDatosDto(true, $"El archivo no existe todavía; se creará en {ruta}.",
-                            Servidor: false, DatosExistentes: false)
+                            ExisteBase: false, TieneDatos: false)
                         : new ResultadoBaseDatosDto(false, $"No se puede crear la carpeta {carpeta}.");
                 }
                 return new ResultadoBaseDatosDto(true, "Archivo SQLite accesible.",
-                    Servidor: true, DatosExistentes: await TieneDatosAsync(cfg, ct));
+                    ExisteBase: true, TieneDatos: await TieneDatosAsync(cfg, ct));
             }
 
             // SQL Server: primero el servidor
@@ -77,11 +77,11 @@ public sealed class MigradorBaseDatos
                 {
                     return new ResultadoBaseDatosDto(true,
                         $"Conectado al servidor. La base '{baseDatos}' no existe; NorveLor la creará (requiere permiso CREATE DATABASE).",
-                        Servidor: false, DatosExistentes: false);
+                        ExisteBase: false, TieneDatos: false);
                 }
             }
             return new ResultadoBaseDatosDto(true, $"Conectado. La base '{baseDatos}' existe.",
-                Servidor: true, DatosExistentes: await TieneDatosAsync(cfg, ct));
+                ExisteBase: true, TieneDatos: await TieneDatosAsync(cfg, ct));
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -124,19 +124,19 @@ public sealed class MigradorBaseDatos
         {
             switch (siTieneDatos)
             {
-                // Returns a failure with DatosExistentes set, so the caller can ask the user and
-                // call again with a choice. ReemplazarConCopia is not a case here and falls
+                // Returns a failure with TieneDatos set, so the caller can ask the user and
+                // call again with a choice. Reemplazar is not a case here and falls
                 // through to the copy.
-                case SiDestinoTieneDatos.Preguntar:
+                case SiDestinoTieneDatos.Cancelar:
                     return new ResultadoBaseDatosDto(false,
                         "La base destino ya tiene datos de NorveLor. Elige si usar esos datos o reemplazarlos con los actuales.",
-                        Servidor: true, DatosExistentes: true);
-                case SiDestinoTieneDatos.UsarDestino:
+                        ExisteBase: true, TieneDatos: true);
+                case SiDestinoTieneDatos.UsarExistentes:
                     return new ResultadoBaseDatosDto(true,
                         "Se usarán los datos que ya tiene la base destino (no se copió nada).",
-                        Servidor: true, DatosExistentes: true, Conteos: await ContarAsync(destino, ct));
+                        ExisteBase: true, TieneDatos: true, Registros: await ContarAsync(destino, ct));
             }
-            // ReemplazarConCopia: sigue adelante
+            // Reemplazar: sigue adelante
         }
 
         await using var src = ConexionActual.Crear(origen);
@@ -201,7 +201,7 @@ public sealed class MigradorBaseDatos
             _log.LogInformation("Copia verificada: {Conteos}",
                 string.Join(", ", enDestino.Select(kv => $"{kv.Key}={kv.Value}")));
             return new ResultadoBaseDatosDto(true, "Datos copiados y verificados.",
-                Servidor: true, DatosExistentes: true, Conteos: enDestino);
+                ExisteBase: true, TieneDatos: true, Registros: enDestino);
         });
     }
 

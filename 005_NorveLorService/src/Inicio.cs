@@ -71,7 +71,7 @@ public static class InicioBaseDatos
             log.LogInformation("Directorio de clientes de prueba cargado desde {Csv}", csv);
         }
         foreach (var (tipo, seccion) in new[] {
-                     (TipoDirectorio.Usuario, "Directorio:Usuarios"),
+                     (TipoDirectorio.UsuarioAs400, "Directorio:Usuarios"),
                      (TipoDirectorio.Cola, "Directorio:Colas") })
         {
             // Each configured key is added only when it has no entry yet, so panel edits survive a

@@ -263,9 +263,9 @@ public class Program
     api.MapGet("/archivo", async (string? texto, DateTime? desde, DateTime? hasta,
                                   EfProcessingLog log, CancellationToken ct) =>
         (await log.BuscarAsync(texto, desde, hasta, ct)).Select(x => new ArchivoItemDto(
-            x.Doc.Id, x.Doc.Huella, x.NombreSpool, Nombre(x.Doc.Clave),
-            x.Doc.Destinatarios, x.Doc.Estado, x.Creado,
-            x.Doc.RutaArchivo is null ? null : Path.GetFileName(x.Doc.RutaArchivo))));
+            x.Documento.Id, x.Documento.Huella, x.NombreSpool, Nombre(x.Documento.Clave),
+            x.Documento.Destinatarios, x.Documento.Estado, x.Inicio,
+            x.Documento.RutaArchivo is null ? null : Path.GetFileName(x.Documento.RutaArchivo))));
 
     // --- Reglas ---
     api.MapGet("/reglas", (EfReglaRepository r, CancellationToken ct) => r.ObtenerTodasAsync(ct));
@@ -302,7 +302,7 @@ public class Program
         var cfgDest = s.Regla.Destinatario;
         try
         {
-            if (cfgDest.Metodo is MetodoDestinatario.File or MetodoDestinatario.Sql)
+            if (cfgDest.Metodo is MetodoDestinatario.BuscarEnDirectorio or MetodoDestinatario.BuscarEnTabla)
             {
                 correos = await resolver.ResolverAsync(cfgDest, docs.Select(d => d.Clave)
                         .Where(c => !c.StartsWith('_')).ToArray(), ct);
@@ -318,10 +318,10 @@ public class Program
             d.Clave, d.Paginas.Count,
             cfgDest.Metodo switch
             {
-                MetodoDestinatario.Fijo => cfgDest.CorreosFijos ?? "",
+                MetodoDestinatario.CorreoFijo => cfgDest.CorreosFijos ?? "",
                 _ => correos.TryGetValue(d.Clave, out var c)
                     ? string.Join("; ", c)
-                    : cfgDest.Metodo is MetodoDestinatario.File or MetodoDestinatario.Sql
+                    : cfgDest.Metodo is MetodoDestinatario.BuscarEnDirectorio or MetodoDestinatario.BuscarEnTabla
                         ? "(sin correo → " + (cfgDest.CorreoRespaldo ?? "pendiente") + ")"
                         : "(se resuelve al procesar)"
             })).ToList();

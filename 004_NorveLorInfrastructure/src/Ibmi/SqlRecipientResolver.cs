@@ -29,7 +29,7 @@ public sealed class SqlRecipientResolver : IRecipientResolver
     { _opciones = opciones; _ibmi = ibmi; _directorio = directorio; }
 
     /// <summary>
-    /// Maps each key to its addresses. The directory methods delegate, Sql runs the rule's query in
+    /// Maps each key to its addresses. The directory methods delegate, BuscarEnTabla runs the rule's query in
     /// blocks, and any other method returns an empty map.
     /// </summary>
     public async Task<IReadOnlyDictionary<string, IReadOnlyList<string>>> ResolverAsync(
@@ -39,13 +39,13 @@ public sealed class SqlRecipientResolver : IRecipientResolver
 
         switch (cfg.Metodo)
         {
-            case MetodoDestinatario.DirectorioJson:
-                return await DesdeDirectorioAsync(TipoDirectorio.Json, claves, ct);
-            case MetodoDestinatario.DirectorioSql:
-                return await DesdeDirectorioAsync(TipoDirectorio.Sql, claves, ct);
-            case MetodoDestinatario.DirectorioAs400:
-                return await DesdeDirectorioAsync(TipoDirectorio.As400, claves, ct);
-            case MetodoDestinatario.Sql:
+            case MetodoDestinatario.BuscarEnDirectorio:
+                return await DesdeDirectorioAsync(TipoDirectorio.Cliente, claves, ct);
+            case MetodoDestinatario.UsuarioAs400:
+                return await DesdeDirectorioAsync(TipoDirectorio.UsuarioAs400, claves, ct);
+            case MetodoDestinatario.PorCola:
+                return await DesdeDirectorioAsync(TipoDirectorio.Cola, claves, ct);
+            case MetodoDestinatario.BuscarEnTabla:
                 break;
             default:
                 return new Dictionary<string, IReadOnlyList<string>>();

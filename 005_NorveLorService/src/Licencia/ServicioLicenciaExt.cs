@@ -6,7 +6,7 @@ public static class ServicioLicenciaExt
     /// ¿Se puede procesar ahora mismo? Recalcula el estado (los días
     /// restantes cambian con el tiempo) antes de mirarlo.
     /// </summary>
-    public static bool PuedeProcesarAhora(ServicioLicencia licencia)
+    public static bool PuedeProcesarAhora(this ServicioLicencia licencia)
     {
         // Refresh first so a licence that expired since the last check blocks processing.
         licencia.Refrescar();
