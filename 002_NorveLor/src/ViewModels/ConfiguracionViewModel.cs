@@ -75,7 +75,7 @@ public partial class ConfiguracionViewModel : PaginaBase
         LicHayClave = !string.IsNullOrEmpty(l.SufijoClave);
         // Unknown states fall through to "Sin licencia". A trial with no day count shows no count;
         // 1 gives "queda 1 día" and 5 gives "quedan 5 días".
-        LicEstado = l.Estado switch
+        LicEstado = l.Status switch
         {
             "Trial" => "Prueba gratuita" + (l.DiasRestantes is { } d
                 ? " · " + (d == 1 ? "queda 1 día" : $"quedan {d} días")
@@ -95,11 +95,11 @@ public partial class ConfiguracionViewModel : PaginaBase
         if (LicHayClave)
             detalle.Add("Clave: …" + l.SufijoClave);
         // The expiry date is hidden for a valid licence and shown for every other state.
-        if (l.Caduca is { } caduca && l.Estado != "Valid")
+        if (l.VenceUtc is { } caduca && l.Status != "Valid")
             detalle.Add($"Caduca: {caduca.LocalDateTime:dd/MM/yyyy}");
         // A limit of zero or less hides the server count, for example "Servidores: 2 de 3".
-        if (l.MaxEquipos > 0)
-            detalle.Add($"Servidores: {l.EquiposActivos} de {l.MaxEquipos}");
+        if (l.MaxActivaciones > 0)
+            detalle.Add($"Servidores: {l.ActivacionesUsadas} de {l.MaxActivaciones}");
         LicDetalle = string.Join("  ·  ", detalle);
 
         // A missing or relative purchase address keeps the previous link.

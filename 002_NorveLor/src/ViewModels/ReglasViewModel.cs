@@ -47,10 +47,10 @@ public partial class ReglasViewModel : PaginaBase
     private FormatoSalida formato;
 
     public bool HayEdicion => Edicion is not null;
-    public bool EsTabla => Metodo == MetodoDestinatario.Tabla;
-    public bool EsFijo => Metodo == MetodoDestinatario.Fijo;
+    public bool EsTabla => Metodo == MetodoDestinatario.BuscarEnTabla;
+    public bool EsFijo => Metodo == MetodoDestinatario.CorreoFijo;
     public bool EsExcel => Formato == FormatoSalida.Excel;
-    public bool EsConFondo => Formato == FormatoSalida.PdfFondo;
+    public bool EsConFondo => Formato == FormatoSalida.Pdf;
 
     public override Task AlMostrarAsync() => CargarAsync();
 

@@ -46,9 +46,9 @@ public partial class ReglasView : UserControl
                 VerticalAlignment = VerticalAlignment.Bottom
             };
             // Command paths must match command properties on the DataContext. With
-            // CommunityToolkit.Mvvm, a method named NuevaRegla marked [RelayCommand] generates
-            // NuevaReglaCommand.
-            nueva.Bind(Button.CommandProperty, new Binding("NuevaReglaCommand"));
+            // CommunityToolkit.Mvvm, a method named Nueva marked [RelayCommand] generates
+            // NuevaCommand.
+            nueva.Bind(Button.CommandProperty, new Binding("NuevaCommand"));
             Grid.SetColumn(nueva, 1);
             encabezado.Children.Add(nueva);
             raiz.Children.Add(encabezado);
@@ -66,7 +66,7 @@ public partial class ReglasView : UserControl
         var lista = new ListBox
         {
             Background = Brushes.Transparent,
-            ItemTemplate = new FuncDataTemplate<Regla>((_, _) => ConstruirPlantillaRegla())
+            ItemTemplate = PlantillaRegla
         };
         // Adds and removals show in the list only if Reglas raises collection-change
         // notifications. Replacing the whole collection needs a property change for Reglas.
@@ -74,7 +74,7 @@ public partial class ReglasView : UserControl
         // In Avalonia, TextBox.Text, IsChecked and SelectedItem bind two-way by default. Picking a
         // rule here and typing in the editor both write straight back to the view model without
         // any explicit Mode.
-        lista.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ReglaSeleccionada"));
+        lista.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Seleccionada"));
 
         // Top alignment lets the card shrink to fit its list instead of stretching to the full row
         // height.
@@ -85,7 +85,7 @@ public partial class ReglasView : UserControl
         Grid.SetColumn(panelEditor, 2);
         // The whole editor is hidden while no rule is selected, so the form never shows without a
         // selection behind it.
-        panelEditor.Bind(Visual.IsVisibleProperty, new Binding("HayReglaSeleccionada"));
+        panelEditor.Bind(Visual.IsVisibleProperty, new Binding("HayEdicion"));
         var formulario = new StackPanel { Spacing = 14, Margin = new Thickness(0, 0, 12, 0) };
 
         // Datos generales
@@ -135,35 +135,35 @@ public partial class ReglasView : UserControl
             var campoCola = new StackPanel { Margin = new Thickness(0, 0, 12, 8) };
             campoCola.Children.Add(Etiqueta("Cola (OUTQ)"));
             var txtCola = new TextBox { Classes = { "mono" } };
-            txtCola.Bind(TextBox.TextProperty, new Binding("Edicion.Filtro.Cola"));
+            txtCola.Bind(TextBox.TextProperty, new Binding("Edicion.Condiciones.Cola"));
             txtCola.PlaceholderText = "Cualquiera";
             campoCola.Children.Add(txtCola);
             grilla.Children.Add(campoCola);
             var campoSpool = new StackPanel { Margin = new Thickness(0, 0, 12, 8) };
             campoSpool.Children.Add(Etiqueta("Nombre del spool"));
             var txtSpool = new TextBox { Classes = { "mono" } };
-            txtSpool.Bind(TextBox.TextProperty, new Binding("Edicion.Filtro.NombreSpool"));
+            txtSpool.Bind(TextBox.TextProperty, new Binding("Edicion.Condiciones.NombreSpool"));
             txtSpool.PlaceholderText = "Cualquiera · admite EST*";
             campoSpool.Children.Add(txtSpool);
             grilla.Children.Add(campoSpool);
             var campoUsuario = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
             campoUsuario.Children.Add(Etiqueta("Usuario"));
             var txtUsuario = new TextBox { Classes = { "mono" } };
-            txtUsuario.Bind(TextBox.TextProperty, new Binding("Edicion.Filtro.Usuario"));
+            txtUsuario.Bind(TextBox.TextProperty, new Binding("Edicion.Condiciones.Usuario"));
             txtUsuario.PlaceholderText = "Cualquiera";
             campoUsuario.Children.Add(txtUsuario);
             grilla.Children.Add(campoUsuario);
             var campoDatos = new StackPanel { Margin = new Thickness(0, 0, 12, 0) };
             campoDatos.Children.Add(Etiqueta("Datos de usuario (USRDTA)"));
             var txtDatos = new TextBox { Classes = { "mono" } };
-            txtDatos.Bind(TextBox.TextProperty, new Binding("Edicion.Filtro.DatosUsuario"));
+            txtDatos.Bind(TextBox.TextProperty, new Binding("Edicion.Condiciones.DatosUsuario"));
             txtDatos.PlaceholderText = "Cualquiera";
             campoDatos.Children.Add(txtDatos);
             grilla.Children.Add(campoDatos);
             var campoTipoForm = new StackPanel { Margin = new Thickness(0, 0, 12, 0) };
             campoTipoForm.Children.Add(Etiqueta("Tipo de formulario"));
             var txtTipoForm = new TextBox { Classes = { "mono" } };
-            txtTipoForm.Bind(TextBox.TextProperty, new Binding("Edicion.Filtro.TipoFormulario"));
+            txtTipoForm.Bind(TextBox.TextProperty, new Binding("Edicion.Condiciones.TipoFormulario"));
             txtTipoForm.PlaceholderText = "Cualquiera";
             campoTipoForm.Children.Add(txtTipoForm);
             grilla.Children.Add(campoTipoForm);
@@ -188,33 +188,33 @@ public partial class ReglasView : UserControl
             cabecera.ColumnDefinitions = new ColumnDefinitions("*,Auto");
             cabecera.Children.Add(Subtitulo("2 · División por cliente"));
             var chDividir = new CheckBox { Content = "Dividir en varios documentos" };
-            // DividirPorCliente sits on the view model, not under Edicion. It drives the
+            // Dividir sits on the view model, not under Edicion. It drives the
             // visibility of the four-field grid and of the ignore field below it. Those are
             // separate children of the panel, so each needs its own binding.
-            chDividir.Bind(ToggleButton.IsCheckedProperty, new Binding("DividirPorCliente"));
+            chDividir.Bind(ToggleButton.IsCheckedProperty, new Binding("Dividir"));
             Grid.SetColumn(chDividir, 1);
             cabecera.Children.Add(chDividir);
             panel.Children.Add(cabecera);
             // Four columns hold the four fields in a single row, and only the last field has no
             // right margin.
             var grilla = new UniformGrid { Columns = 4 };
-            grilla.Bind(Visual.IsVisibleProperty, new Binding("DividirPorCliente"));
+            grilla.Bind(Visual.IsVisibleProperty, new Binding("Dividir"));
             var campoClave = new StackPanel { Margin = new Thickness(0, 0, 12, 0) };
             campoClave.Children.Add(Etiqueta("Clave en línea"));
             var txtClave = new TextBox();
-            txtClave.Bind(TextBox.TextProperty, new Binding("Division.ClaveEnLinea"));
+            txtClave.Bind(TextBox.TextProperty, new Binding("Division.Linea"));
             campoClave.Children.Add(txtClave);
             grilla.Children.Add(campoClave);
             var campoDesdeCol = new StackPanel { Margin = new Thickness(0, 0, 12, 0) };
             campoDesdeCol.Children.Add(Etiqueta("Desde columna"));
             var txtDesdeCol = new TextBox();
-            txtDesdeCol.Bind(TextBox.TextProperty, new Binding("Division.ColumnaDesde"));
+            txtDesdeCol.Bind(TextBox.TextProperty, new Binding("Division.DesdeColumna"));
             campoDesdeCol.Children.Add(txtDesdeCol);
             grilla.Children.Add(campoDesdeCol);
             var campoHastaCol = new StackPanel { Margin = new Thickness(0, 0, 12, 0) };
             campoHastaCol.Children.Add(Etiqueta("Hasta columna"));
             var txtHastaCol = new TextBox();
-            txtHastaCol.Bind(TextBox.TextProperty, new Binding("Division.ColumnaHasta"));
+            txtHastaCol.Bind(TextBox.TextProperty, new Binding("Division.HastaColumna"));
             campoHastaCol.Children.Add(txtHastaCol);
             grilla.Children.Add(campoHastaCol);
             var campoSinClave = new StackPanel();
@@ -223,16 +223,16 @@ public partial class ReglasView : UserControl
             {
                 HorizontalAlignment = HorizontalAlignment.Stretch
             };
-            cboSinClave.Bind(ItemsControl.ItemsSourceProperty, new Binding("TratosPagina"));
-            cboSinClave.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Division.TratoSinClave"));
+            cboSinClave.Bind(ItemsControl.ItemsSourceProperty, new Binding("OpcionesSinClave"));
+            cboSinClave.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Division.PaginasSinClave"));
             campoSinClave.Children.Add(cboSinClave);
             grilla.Children.Add(campoSinClave);
             panel.Children.Add(grilla);
             var campoIgnorar = new StackPanel();
-            campoIgnorar.Bind(Visual.IsVisibleProperty, new Binding("DividirPorCliente"));
+            campoIgnorar.Bind(Visual.IsVisibleProperty, new Binding("Dividir"));
             campoIgnorar.Children.Add(Etiqueta("Ignorar páginas que contengan"));
             var txtIgnorar = new TextBox();
-            txtIgnorar.Bind(TextBox.TextProperty, new Binding("Division.IgnorarSi"));
+            txtIgnorar.Bind(TextBox.TextProperty, new Binding("Division.IgnorarPaginasQueContengan"));
             txtIgnorar.PlaceholderText = "TOTAL GENERAL";
             campoIgnorar.Children.Add(txtIgnorar);
             panel.Children.Add(campoIgnorar);
@@ -252,7 +252,7 @@ public partial class ReglasView : UserControl
                 MinWidth = 260
             };
             cboMetodo.Bind(ItemsControl.ItemsSourceProperty, new Binding("Metodos"));
-            // The panels below follow MostrarCorreoFijo and MostrarSql, not this combo. They
+            // The panels below follow EsFijo and EsTabla, not this combo. They
             // switch only if the view model raises change notifications for those flags whenever
             // Metodo changes.
             cboMetodo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Metodo"));
@@ -264,23 +264,23 @@ public partial class ReglasView : UserControl
 
             // Correos fijos
             var panelFijo = new StackPanel();
-            panelFijo.Bind(Visual.IsVisibleProperty, new Binding("MostrarCorreoFijo"));
+            panelFijo.Bind(Visual.IsVisibleProperty, new Binding("EsFijo"));
             panelFijo.Children.Add(Etiqueta("Correos (separados por ;)"));
             var txtCorreo = new TextBox();
-            txtCorreo.Bind(TextBox.TextProperty, new Binding("Edicion.Destinatario.CorreoFijo"));
+            txtCorreo.Bind(TextBox.TextProperty, new Binding("Edicion.Destinatario.CorreosFijos"));
             panelFijo.Children.Add(txtCorreo);
             panel.Children.Add(panelFijo);
 
             // SQL
             var panelSql = new StackPanel();
-            panelSql.Bind(Visual.IsVisibleProperty, new Binding("MostrarSql"));
+            panelSql.Bind(Visual.IsVisibleProperty, new Binding("EsTabla"));
             // Nothing in this view checks the query. The label is the only place here that states
             // what the query must return.
             panelSql.Children.Add(Etiqueta("Consulta (debe devolver CLAVE, CORREO y usar @claves)"));
             // AcceptsReturn lets Enter insert line breaks for multi-line SQL. MinHeight 70 keeps a
             // few lines visible even while the box is empty.
             var txtSql = new TextBox { Classes = { "mono" }, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70 };
-            txtSql.Bind(TextBox.TextProperty, new Binding("Edicion.Destinatario.Sql"));
+            txtSql.Bind(TextBox.TextProperty, new Binding("Edicion.Destinatario.ConsultaSql"));
             panelSql.Children.Add(txtSql);
             panel.Children.Add(panelSql);
 
@@ -288,7 +288,7 @@ public partial class ReglasView : UserControl
             var campoPorDefecto = new StackPanel { Margin = new Thickness(0, 0, 12, 0) };
             campoPorDefecto.Children.Add(Etiqueta("Si no hay correo, enviar a"));
             var txtPorDefecto = new TextBox();
-            txtPorDefecto.Bind(TextBox.TextProperty, new Binding("Edicion.Destinatario.CorreoPorDefecto"));
+            txtPorDefecto.Bind(TextBox.TextProperty, new Binding("Edicion.Destinatario.CorreoRespaldo"));
             txtPorDefecto.PlaceholderText = "(dejar pendiente)";
             campoPorDefecto.Children.Add(txtPorDefecto);
             grilla.Children.Add(campoPorDefecto);
@@ -315,13 +315,13 @@ public partial class ReglasView : UserControl
             var cboFormato = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
             cboFormato.Bind(ItemsControl.ItemsSourceProperty, new Binding("Formatos"));
             // This works the same way as Metodo. The template field, its help line and the Excel
-            // panel follow MostrarPlantilla and MostrarExcel, which must be re-raised when Formato
+            // panel follow EsConFondo and EsExcel, which must be re-raised when Formato
             // changes.
             cboFormato.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Formato"));
             campoFormato.Children.Add(cboFormato);
             grilla.Children.Add(campoFormato);
             var campoPlantilla = new StackPanel { Margin = new Thickness(0, 0, 12, 8) };
-            campoPlantilla.Bind(Visual.IsVisibleProperty, new Binding("MostrarPlantilla"));
+            campoPlantilla.Bind(Visual.IsVisibleProperty, new Binding("EsConFondo"));
             campoPlantilla.Children.Add(Etiqueta("Plantilla de fondo"));
             var txtPlantilla = new TextBox();
             txtPlantilla.Bind(TextBox.TextProperty, new Binding("Edicion.Salida.Plantilla"));
@@ -337,20 +337,20 @@ public partial class ReglasView : UserControl
             panel.Children.Add(grilla);
 
             var ayudaPlantilla = Ayuda("La plantilla son imágenes en la carpeta 'plantillas' del servicio: nombre_p1.png (primera página) y nombre_pn.png (siguientes), tamaño carta horizontal.");
-            ayudaPlantilla.Bind(Visual.IsVisibleProperty, new Binding("MostrarPlantilla"));
+            ayudaPlantilla.Bind(Visual.IsVisibleProperty, new Binding("EsConFondo"));
             panel.Children.Add(ayudaPlantilla);
 
             var campoAsunto = new StackPanel();
             campoAsunto.Children.Add(Etiqueta("Asunto del correo"));
             var txtAsunto = new TextBox();
-            txtAsunto.Bind(TextBox.TextProperty, new Binding("Edicion.Salida.Asunto"));
+            txtAsunto.Bind(TextBox.TextProperty, new Binding("Edicion.Salida.AsuntoCorreo"));
             campoAsunto.Children.Add(txtAsunto);
             panel.Children.Add(campoAsunto);
 
             var campoCuerpo = new StackPanel();
             campoCuerpo.Children.Add(Etiqueta("Texto del correo"));
             var txtCuerpo = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70 };
-            txtCuerpo.Bind(TextBox.TextProperty, new Binding("Edicion.Salida.Cuerpo"));
+            txtCuerpo.Bind(TextBox.TextProperty, new Binding("Edicion.Salida.CuerpoCorreo"));
             campoCuerpo.Children.Add(txtCuerpo);
             panel.Children.Add(campoCuerpo);
 
@@ -360,15 +360,15 @@ public partial class ReglasView : UserControl
 
             // Columnas del Excel
             var panelExcel = new StackPanel { Spacing = 8 };
-            panelExcel.Bind(Visual.IsVisibleProperty, new Binding("MostrarExcel"));
+            panelExcel.Bind(Visual.IsVisibleProperty, new Binding("EsExcel"));
             panelExcel.Children.Add(Etiqueta("Solo líneas que cumplan (expresión regular)"));
             var txtFiltro = new TextBox { Classes = { "mono" } };
-            txtFiltro.Bind(TextBox.TextProperty, new Binding("Edicion.Salida.FiltroLineas"));
+            txtFiltro.Bind(TextBox.TextProperty, new Binding("Edicion.Salida.FiltroLineasDetalle"));
             // The C# escapes produce ^\d{2}/\d{2}/\d{4}. This sample pattern keeps lines that
             // start with two digits, a slash, two digits, a slash and four digits.
             txtFiltro.PlaceholderText = "^\\d{2}/\\d{2}/\\d{4}";
             panelExcel.Children.Add(txtFiltro);
-            // These headers line up with the rows only if ConstruirPlantillaColumna uses the same
+            // These headers line up with the rows only if PlantillaColumna uses the same
             // widths: 80 for each position, 130 for the type, and the rest for the field name.
             var filaColumnas = new Grid { ColumnDefinitions = new ColumnDefinitions("*,80,80,130,Auto"), Margin = new Thickness(0, 6, 0, 0) };
             filaColumnas.Children.Add(Ayuda("CAMPO"));
@@ -386,9 +386,9 @@ public partial class ReglasView : UserControl
             // outer editor.
             var items = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<ColumnaExcel>((_, _) => ConstruirPlantillaColumna())
+                ItemTemplate = PlantillaColumna
             };
-            items.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColumnasExcel"));
+            items.Bind(ItemsControl.ItemsSourceProperty, new Binding("Columnas"));
             panelExcel.Children.Add(items);
             var btnAgregarColumna = new Button { Classes = { "ico" }, Content = "Agregar columna", Tag = "agregar-columna" };
             btnAgregarColumna.Bind(Button.CommandProperty, new Binding("AgregarColumnaCommand"));
@@ -408,21 +408,21 @@ public partial class ReglasView : UserControl
             var campoAlExito = new StackPanel { Margin = new Thickness(0, 0, 12, 0) };
             campoAlExito.Children.Add(Etiqueta("Si todo salió bien"));
             var cboAlExito = new ComboBox();
-            cboAlExito.Bind(ItemsControl.ItemsSourceProperty, new Binding("AccionesAlExito"));
-            cboAlExito.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Edicion.AlTerminar.AlExito"));
+            cboAlExito.Bind(ItemsControl.ItemsSourceProperty, new Binding("Acciones"));
+            cboAlExito.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Edicion.AlTerminar.SiTodoBien"));
             cboAlExito.HorizontalAlignment = HorizontalAlignment.Stretch;
             campoAlExito.Children.Add(cboAlExito);
             grilla.Children.Add(campoAlExito);
             var campoColaExito = new StackPanel { Margin = new Thickness(0, 0, 12, 0) };
             campoColaExito.Children.Add(Etiqueta("Cola de procesados"));
             var txtColaExito = new TextBox { Classes = { "mono" } };
-            txtColaExito.Bind(TextBox.TextProperty, new Binding("Edicion.AlTerminar.ColaDeProcesados"));
+            txtColaExito.Bind(TextBox.TextProperty, new Binding("Edicion.AlTerminar.ColaProcesados"));
             campoColaExito.Children.Add(txtColaExito);
             grilla.Children.Add(campoColaExito);
             var campoAvisar = new StackPanel();
             campoAvisar.Children.Add(Etiqueta("Avisar a"));
             var txtAvisar = new TextBox();
-            txtAvisar.Bind(TextBox.TextProperty, new Binding("Edicion.AlTerminar.NotificarA"));
+            txtAvisar.Bind(TextBox.TextProperty, new Binding("Edicion.AlTerminar.AvisarA"));
             campoAvisar.Children.Add(txtAvisar);
             grilla.Children.Add(campoAvisar);
             panel.Children.Add(grilla);
@@ -442,17 +442,17 @@ public partial class ReglasView : UserControl
             panel.Children.Add(eliminar);
             formulario.Children.Add(panel);
 
-            // The info box and the error box show the same Mensaje. Only HayMensaje and HayError
+            // The info box and the error box show the same Mensaje. Only MostrarInfo and MensajeEsError
             // decide which style appears, and if both were true the text would show twice.
             var msg = new Border { Classes = { "info" } };
-            msg.Bind(Visual.IsVisibleProperty, new Binding("HayMensaje"));
+            msg.Bind(Visual.IsVisibleProperty, new Binding("MostrarInfo"));
             var txtMsg = new TextBlock();
             txtMsg.Bind(TextBlock.TextProperty, new Binding("Mensaje"));
             msg.Child = txtMsg;
             formulario.Children.Add(msg);
 
             var err = new Border { Classes = { "error" } };
-            err.Bind(Visual.IsVisibleProperty, new Binding("HayError"));
+            err.Bind(Visual.IsVisibleProperty, new Binding("MensajeEsError"));
             var txtErr = new TextBlock();
             txtErr.Bind(TextBlock.TextProperty, new Binding("Mensaje"));
             err.Child = txtErr;
@@ -473,21 +473,21 @@ public partial class ReglasView : UserControl
             panel.Children.Add(texto);
             var botones = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
             var abrir = new Button { Classes = { "ico" }, Content = "Cargar archivo…", Tag = "cargar-archivo" };
-            abrir.Bind(Button.CommandProperty, new Binding("CargarArchivoCommand"));
+            abrir.Bind(Button.CommandProperty, new Binding("PegarArchivoPruebaCommand"));
             botones.Children.Add(abrir);
             var probar = new Button { Classes = { "accent", "ico" }, Content = "Probar regla", Tag = "probar-regla" };
-            probar.Bind(Button.CommandProperty, new Binding("ProbarReglaCommand"));
+            probar.Bind(Button.CommandProperty, new Binding("ProbarCommand"));
             botones.Children.Add(probar);
             panel.Children.Add(botones);
             var resumen = new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
-            resumen.Bind(TextBlock.TextProperty, new Binding("ResumenVistaPrevia"));
+            resumen.Bind(TextBlock.TextProperty, new Binding("ResultadoPrueba"));
             panel.Children.Add(resumen);
             var documentos = new ItemsControl
             {
                 MaxHeight = 260,
-                ItemTemplate = new FuncDataTemplate<VistaPreviaDocumentoDto>((_, _) => ConstruirPlantillaVistaPrevia())
+                ItemTemplate = DocumentoPreviaTemplate
             };
-            documentos.Bind(ItemsControl.ItemsSourceProperty, new Binding("VistaPrevia"));
+            documentos.Bind(ItemsControl.ItemsSourceProperty, new Binding("Prueba"));
             panel.Children.Add(documentos);
             tarjeta.Child = panel;
             formulario.Children.Add(tarjeta);

@@ -34,9 +34,9 @@ public partial class ReglasView : UserControl
         {
             RunEnlazado("Prioridad"),
             new Run { Text = " · " },
-            RunEnlazado("Accion.Impresora"),
+            RunEnlazado("Destinatario.Metodo"),
             new Run { Text = " · " },
-            RunEnlazado("Accion.Bandeja")
+            RunEnlazado("Salida.Formato")
         };
 
         return panel;
@@ -58,13 +58,13 @@ public partial class ReglasView : UserControl
         var inicio = new TextBox();
         fila.Children.Add(inicio);
         Grid.SetColumn(inicio, 1);
-        inicio.Bind(TextBox.TextProperty, new Binding("Inicio"));
+        inicio.Bind(TextBox.TextProperty, new Binding("Desde"));
         inicio.Margin = new Thickness(0, 0, 6, 0);
 
         var fin = new TextBox();
         fila.Children.Add(fin);
         Grid.SetColumn(fin, 2);
-        fin.Bind(TextBox.TextProperty, new Binding("Fin"));
+        fin.Bind(TextBox.TextProperty, new Binding("Hasta"));
         fin.Margin = new Thickness(0, 0, 6, 0);
 
         var tipo = new ComboBox();

@@ -15,14 +15,14 @@ public partial class ReglasView : UserControl {
         new FuncDataTemplate<VistaPreviaDocumentoDto>((documento, _) => BuildDocumentoPrevia());
 
     private static Control BuildDocumentoPrevia() {
-        // Fixed widths keep columns aligned across rows; the description fills the rest.
+        // Fixed widths keep columns aligned across rows; the addresses fill the rest.
         var grid = new Grid {
             ColumnDefinitions = new ColumnDefinitions("110,70,*")
         };
 
         var codigo = new TextBlock();
         codigo.Classes.Add("mono");
-        codigo.Bind(TextBlock.TextProperty, new Binding(nameof(VistaPreviaDocumentoDto.Codigo)));
+        codigo.Bind(TextBlock.TextProperty, new Binding(nameof(VistaPreviaDocumentoDto.Clave)));
         grid.Children.Add(codigo);
 
         var paginas = new TextBlock();
@@ -36,7 +36,7 @@ public partial class ReglasView : UserControl {
 
         var descripcion = new TextBlock();
         Grid.SetColumn(descripcion, 2);
-        descripcion.Bind(TextBlock.TextProperty, new Binding(nameof(VistaPreviaDocumentoDto.Descripcion)));
+        descripcion.Bind(TextBlock.TextProperty, new Binding(nameof(VistaPreviaDocumentoDto.Correos)));
         grid.Children.Add(descripcion);
 
         return grid;

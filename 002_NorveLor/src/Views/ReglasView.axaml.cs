@@ -6,7 +6,7 @@ public partial class ReglasView : UserControl
 {
     public ReglasView()
     {
-        // Loads the layout from ReglasView.axaml; without it the view shows nothing.
-        InitializeComponent();
+        // There is no ReglasView.axaml: the layout is built in code (ReglasView.2).
+        ConstruirContenido();
     }
 }
