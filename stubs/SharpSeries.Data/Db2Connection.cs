@@ -3,7 +3,8 @@
 // stubs/ibmi/iniciar.sh), and this Db2Connection hands every call on to Npgsql.
 //
 // Connection string: the one IbmiOptions builds, "Server=..;User ID=..;Password=..;Naming=SQL;
-// CCSID=..;<extra options>". Server -> Host, User ID -> Username, Password -> Password; of the
+// CCSID=..;<extra options>". Server -> Host, User ID -> Username (lower case: an IBM i user
+// profile is case-insensitive and the service sends it upper-cased), Password -> Password; of the
 // extra options only Port and Database are passed on (e.g. "Port=5433;Database=ibmi");
 // every other keyword (Naming, CCSID, ...) belongs to the IBM i and is dropped.
 //
@@ -36,7 +37,7 @@ public sealed class Db2Connection : DbConnection
             var ibmi = new DbConnectionStringBuilder { ConnectionString = _cadena };
             var pg = new NpgsqlConnectionStringBuilder();
             if (ibmi.TryGetValue("Server", out var host)) pg.Host = Convert.ToString(host);
-            if (ibmi.TryGetValue("User ID", out var usuario)) pg.Username = Convert.ToString(usuario);
+            if (ibmi.TryGetValue("User ID", out var usuario)) pg.Username = Convert.ToString(usuario)?.ToLowerInvariant();
             if (ibmi.TryGetValue("Password", out var clave)) pg.Password = Convert.ToString(clave);
             foreach (string clavePg in _opcionesPostgres)
                 if (ibmi.TryGetValue(clavePg, out var valor)) pg[clavePg] = valor;

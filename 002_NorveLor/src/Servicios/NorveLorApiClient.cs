@@ -201,7 +201,7 @@ public sealed class NorveLorApiClient
 
     private Task PostAsync(string ruta, object? cuerpo = null) => SendAsync(HttpMethod.Post, ruta, cuerpo);
 
-    private async Task SendAsync(HttpMethod metodo, string ruta, object? cuerpo)
+    private async Task SendAsync(HttpMethod metodo, string ruta, object? cuerpo = null)
     {
         using var req = new HttpRequestMessage(metodo, ruta);
         if (cuerpo is not null)

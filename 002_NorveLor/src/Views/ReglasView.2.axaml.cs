@@ -136,42 +136,42 @@ public partial class ReglasView : UserControl
             campoCola.Children.Add(Etiqueta("Cola (OUTQ)"));
             var txtCola = new TextBox { Classes = { "mono" } };
             txtCola.Bind(TextBox.TextProperty, new Binding("Edicion.Condiciones.Cola"));
-            txtCola.PlaceholderText = "Cualquiera";
+            txtCola.Watermark = "Cualquiera";
             campoCola.Children.Add(txtCola);
             grilla.Children.Add(campoCola);
             var campoSpool = new StackPanel { Margin = new Thickness(0, 0, 12, 8) };
             campoSpool.Children.Add(Etiqueta("Nombre del spool"));
             var txtSpool = new TextBox { Classes = { "mono" } };
             txtSpool.Bind(TextBox.TextProperty, new Binding("Edicion.Condiciones.NombreSpool"));
-            txtSpool.PlaceholderText = "Cualquiera · admite EST*";
+            txtSpool.Watermark = "Cualquiera · admite EST*";
             campoSpool.Children.Add(txtSpool);
             grilla.Children.Add(campoSpool);
             var campoUsuario = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
             campoUsuario.Children.Add(Etiqueta("Usuario"));
             var txtUsuario = new TextBox { Classes = { "mono" } };
             txtUsuario.Bind(TextBox.TextProperty, new Binding("Edicion.Condiciones.Usuario"));
-            txtUsuario.PlaceholderText = "Cualquiera";
+            txtUsuario.Watermark = "Cualquiera";
             campoUsuario.Children.Add(txtUsuario);
             grilla.Children.Add(campoUsuario);
             var campoDatos = new StackPanel { Margin = new Thickness(0, 0, 12, 0) };
             campoDatos.Children.Add(Etiqueta("Datos de usuario (USRDTA)"));
             var txtDatos = new TextBox { Classes = { "mono" } };
             txtDatos.Bind(TextBox.TextProperty, new Binding("Edicion.Condiciones.DatosUsuario"));
-            txtDatos.PlaceholderText = "Cualquiera";
+            txtDatos.Watermark = "Cualquiera";
             campoDatos.Children.Add(txtDatos);
             grilla.Children.Add(campoDatos);
             var campoTipoForm = new StackPanel { Margin = new Thickness(0, 0, 12, 0) };
             campoTipoForm.Children.Add(Etiqueta("Tipo de formulario"));
             var txtTipoForm = new TextBox { Classes = { "mono" } };
             txtTipoForm.Bind(TextBox.TextProperty, new Binding("Edicion.Condiciones.TipoFormulario"));
-            txtTipoForm.PlaceholderText = "Cualquiera";
+            txtTipoForm.Watermark = "Cualquiera";
             campoTipoForm.Children.Add(txtTipoForm);
             grilla.Children.Add(campoTipoForm);
             var campoSimCorreo = new StackPanel();
             campoSimCorreo.Children.Add(Etiqueta("Correo de simulación"));
             var txtSimCorreo = new TextBox();
             txtSimCorreo.Bind(TextBox.TextProperty, new Binding("Edicion.CorreoSimulacion"));
-            txtSimCorreo.PlaceholderText = "pruebas@empresa.com";
+            txtSimCorreo.Watermark = "pruebas@empresa.com";
             campoSimCorreo.Children.Add(txtSimCorreo);
             grilla.Children.Add(campoSimCorreo);
             panel.Children.Add(grilla);
@@ -233,7 +233,7 @@ public partial class ReglasView : UserControl
             campoIgnorar.Children.Add(Etiqueta("Ignorar páginas que contengan"));
             var txtIgnorar = new TextBox();
             txtIgnorar.Bind(TextBox.TextProperty, new Binding("Division.IgnorarPaginasQueContengan"));
-            txtIgnorar.PlaceholderText = "TOTAL GENERAL";
+            txtIgnorar.Watermark = "TOTAL GENERAL";
             campoIgnorar.Children.Add(txtIgnorar);
             panel.Children.Add(campoIgnorar);
             tarjeta.Child = panel;
@@ -289,7 +289,7 @@ public partial class ReglasView : UserControl
             campoPorDefecto.Children.Add(Etiqueta("Si no hay correo, enviar a"));
             var txtPorDefecto = new TextBox();
             txtPorDefecto.Bind(TextBox.TextProperty, new Binding("Edicion.Destinatario.CorreoRespaldo"));
-            txtPorDefecto.PlaceholderText = "(dejar pendiente)";
+            txtPorDefecto.Watermark = "(dejar pendiente)";
             campoPorDefecto.Children.Add(txtPorDefecto);
             grilla.Children.Add(campoPorDefecto);
             var campoCco = new StackPanel();
@@ -325,7 +325,7 @@ public partial class ReglasView : UserControl
             campoPlantilla.Children.Add(Etiqueta("Plantilla de fondo"));
             var txtPlantilla = new TextBox();
             txtPlantilla.Bind(TextBox.TextProperty, new Binding("Edicion.Salida.Plantilla"));
-            txtPlantilla.PlaceholderText = "estado_cuenta";
+            txtPlantilla.Watermark = "estado_cuenta";
             campoPlantilla.Children.Add(txtPlantilla);
             grilla.Children.Add(campoPlantilla);
             var campoArchivo = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
@@ -366,7 +366,7 @@ public partial class ReglasView : UserControl
             txtFiltro.Bind(TextBox.TextProperty, new Binding("Edicion.Salida.FiltroLineasDetalle"));
             // The C# escapes produce ^\d{2}/\d{2}/\d{4}. This sample pattern keeps lines that
             // start with two digits, a slash, two digits, a slash and four digits.
-            txtFiltro.PlaceholderText = "^\\d{2}/\\d{2}/\\d{4}";
+            txtFiltro.Watermark = "^\\d{2}/\\d{2}/\\d{4}";
             panelExcel.Children.Add(txtFiltro);
             // These headers line up with the rows only if PlantillaColumna uses the same
             // widths: 80 for each position, 130 for the type, and the rest for the field name.
