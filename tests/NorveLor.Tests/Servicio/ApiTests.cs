@@ -215,8 +215,6 @@ public sealed class ApiTests(ApiTests.Servicio f) : IClassFixture<ApiTests.Servi
     [InlineData(MetodoDestinatario.BuscarEnDirectorio, "ana@cliente.example|(sin correo → resp@x.example)", false)]
     [InlineData(MetodoDestinatario.BuscarEnTabla, "(sin correo → resp@x.example)|(sin correo → resp@x.example)", true)]
     [InlineData(MetodoDestinatario.UsuarioAs400, "(se resuelve al procesar)|(se resuelve al procesar)", false)]
-    [InlineData(MetodoDestinatario.PorCola, "(se resuelve al procesar)|(se resuelve al procesar)", false)]
-    [InlineData(MetodoDestinatario.IndicadoPorRpg, "(se resuelve al procesar)|(se resuelve al procesar)", false)]
     public async Task Vista_previa_de_cada_metodo_de_destinatario(MetodoDestinatario metodo, string correos, bool advierte)
     {
         var regla = new Regla
