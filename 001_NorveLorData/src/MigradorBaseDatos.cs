@@ -99,9 +99,11 @@ public sealed class MigradorBaseDatos
                 || await db.SpoolsProcesados.AnyAsync(ct)
                 || await db.Destinatarios.AnyAsync(ct);
         }
-        catch
+        catch (Exception ex) when (ex is SqliteException { SqliteErrorCode: 1 } or SqlException { Number: 208 })
         {
-            return false;   // si no existe el esquema, está vacía
+            // Solo "no existe la tabla": si no existe el esquema, está vacía. Un bloqueo, un tiempo
+            // agotado o una conexión caída no dicen nada de los datos y se propagan.
+            return false;
         }
     }
 

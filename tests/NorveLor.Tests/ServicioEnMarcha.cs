@@ -97,7 +97,7 @@ public sealed class ServicioEnMarcha : IAsyncDisposable
 
     public async Task<T> LeerAsync<T>(string ruta) => (await Http.GetFromJsonAsync<T>(ruta, Json.Opciones))!;
 
-    private static int PuertoLibre()
+    internal static int PuertoLibre()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();

@@ -53,8 +53,11 @@ public partial class DestinatariosViewModel : PaginaBase
     {
         await EjecutarAsync(async () =>
         {
+            // The rows are fetched before the list is cleared, so two overlapping loads (a filter
+            // change and an explicit reload) each replace the list instead of adding to it.
+            var filas = await _api.DestinatariosAsync(TipoFiltro, Buscar);
             Lista.Clear();
-            foreach (var r in await _api.DestinatariosAsync(TipoFiltro, Buscar)) Lista.Add(r);
+            foreach (var r in filas) Lista.Add(r);
         });
     }
 

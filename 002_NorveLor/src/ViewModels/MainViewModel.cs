@@ -12,8 +12,11 @@ namespace NorveLor.ViewModels;
 public sealed record Seccion(string Titulo, PaginaBase Pagina, Bitmap Icono)
 {
     /// <summary>Carga un icono del conjunto incrustado en el ensamblado.</summary>
-    public static Bitmap Cargar(string nombre) =>
-        new(AssetLoader.Open(new Uri($"avares://NorveLor/Assets/Iconos/{nombre}.png")));
+    public static Bitmap Cargar(string nombre)
+    {
+        using var png = AssetLoader.Open(new Uri($"avares://NorveLor/Assets/Iconos/{nombre}.png"));
+        return new Bitmap(png);
+    }
 }
 
 public partial class MainViewModel : ViewModelBase

@@ -14,6 +14,7 @@ public partial class PanelViewModel : PaginaBase
 {
     private readonly NorveLorApiClient _api;
     private readonly DispatcherTimer _reloj = new() { Interval = TimeSpan.FromSeconds(10) };
+    private bool _aLaVista;
 
     public Action<string>? AbrirSpool { get; set; }
 
@@ -53,12 +54,17 @@ public partial class PanelViewModel : PaginaBase
     public override async Task AlMostrarAsync()
     {
         // Refresh once before starting the timer so the screen fills immediately instead of after
-        // ten seconds.
+        // ten seconds. If the panel was hidden during that refresh, the timer stays stopped.
+        _aLaVista = true;
         await ActualizarAsync();
-        _reloj.Start();
+        if (_aLaVista) _reloj.Start();
     }
 
-    public override void AlOcultar() => _reloj.Stop();
+    public override void AlOcultar()
+    {
+        _aLaVista = false;
+        _reloj.Stop();
+    }
 
     [RelayCommand]
     private async Task ActualizarAsync()

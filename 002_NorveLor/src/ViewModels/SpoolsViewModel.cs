@@ -81,11 +81,15 @@ public partial class SpoolsViewModel : PaginaBase
         // selected, the list stays empty.
         Documentos.Clear();
         Detalle = null;
-        if (Seleccionado is null) return;
+        var seleccionado = Seleccionado;
+        if (seleccionado is null) return;
 
         await EjecutarAsync(async () =>
         {
-            Detalle = await _api.DetalleAsync(Seleccionado.Huella);
+            var detalle = await _api.DetalleAsync(seleccionado.Huella);
+            // A later selection started its own load: this answer is stale and is dropped.
+            if (!ReferenceEquals(seleccionado, Seleccionado)) return;
+            Detalle = detalle;
             // _todos keeps every document. Documentos only holds the filtered view rebuilt from
             // it.
             _todos = Detalle?.Documentos.ToList() ?? [];
@@ -148,12 +152,15 @@ public partial class SpoolsViewModel : PaginaBase
         var doc = Documento;
         // The success text is built before the call, with the addresses as they were when the
         // command started.
+        var exito = $"Documento {doc.Clave} reenviado a {CorreosReenvio}.";
         await EjecutarAsync(async () =>
         {
             await _api.ReenviarAsync(doc.Id, CorreosReenvio);
+            // Shown before the reload, so an error while reloading replaces it.
+            Mostrar(exito);
             // Reloading rebuilds Documentos so the new status shows.
             await CargarDetalleAsync();
-        }, $"Documento {doc.Clave} reenviado a {CorreosReenvio}.");
+        });
     }
 
     [RelayCommand]

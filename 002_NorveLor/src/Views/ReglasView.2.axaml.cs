@@ -484,11 +484,11 @@ public partial class ReglasView : UserControl
             panel.Children.Add(resumen);
             var documentos = new ItemsControl
             {
-                MaxHeight = 260,
                 ItemTemplate = DocumentoPreviaTemplate
             };
             documentos.Bind(ItemsControl.ItemsSourceProperty, new Binding("Prueba"));
-            panel.Children.Add(documentos);
+            // The rows scroll inside the 260 px cap, so documents past it can still be seen.
+            panel.Children.Add(new ScrollViewer { MaxHeight = 260, Content = documentos });
             tarjeta.Child = panel;
             formulario.Children.Add(tarjeta);
         }

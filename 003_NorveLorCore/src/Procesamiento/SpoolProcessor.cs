@@ -127,7 +127,10 @@ public sealed partial class SpoolProcessor
                     var asunto = Plantillas.Expandir(regla.Salida.AsuntoCorreo, spool, doc.Clave, fecha);
                     var cuerpo = Plantillas.Expandir(regla.Salida.CuerpoCorreo ?? "Adjunto encontrará su documento.",
                         spool, doc.Clave, fecha);
-                    var ocultos = Separar(regla.Destinatario.CopiaOculta);
+                    // In simulation the hidden copies are dropped too, so only the test address
+                    // gets the mail.
+                    IReadOnlyList<string> ocultos =
+                        regla.ModoSimulacion ? [] : Separar(regla.Destinatario.CopiaOculta);
                     await _correo.EnviarAsync(
                         new MensajeCorreo(doc.Destinatarios, ocultos, asunto, cuerpo, [doc.RutaArchivo]), ct);
 

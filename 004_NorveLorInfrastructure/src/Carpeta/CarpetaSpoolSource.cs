@@ -26,7 +26,7 @@ public sealed class CarpetaSpoolSource : ISpoolSource
         var lista = new List<SpoolEntry>();
         foreach (var cola in colas)
         {
-            var carpeta = Path.Combine(_raiz, cola);
+            var carpeta = CarpetaCola(cola);
             if (!Directory.Exists(carpeta)) continue;
 
             // Only top-level .txt files are listed. Held and archived files sit under other
@@ -58,7 +58,7 @@ public sealed class CarpetaSpoolSource : ISpoolSource
     public Task LiberarAsync(SpoolEntry s, CancellationToken ct)
     {
         var origen = Ubicar(s);
-        var destino = Path.Combine(_raiz, s.OutputQueue, Path.GetFileName(origen));
+        var destino = Path.Combine(CarpetaCola(s.OutputQueue), Path.GetFileName(origen));
         Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
         File.Move(origen, destino, overwrite: true);
         return Task.CompletedTask;
@@ -74,8 +74,10 @@ public sealed class CarpetaSpoolSource : ISpoolSource
     {
         var origen = Ubicar(s);
         Directory.CreateDirectory(carpeta);
+        // The queue is part of the name, so same-named spools from two queues moved within one
+        // second do not collide.
         var destino = Path.Combine(carpeta,
-            $"{Path.GetFileNameWithoutExtension(origen)}_{DateTime.Now:yyyyMMddHHmmss}.txt");
+            $"{Path.GetFileNameWithoutExtension(origen)}_{s.OutputQueue}_{DateTime.Now:yyyyMMddHHmmss}.txt");
         File.Move(origen, destino);
         _log.LogInformation("Prueba: {Spool} movido a {Destino}", s.SpoolName, destino);
         return Task.CompletedTask;
@@ -91,7 +93,7 @@ public sealed class CarpetaSpoolSource : ISpoolSource
 
         // The queue folder is searched before the held folder. A file found in neither throws
         // FileNotFoundException.
-        foreach (var base_ in new[] { Path.Combine(_raiz, s.OutputQueue), Path.Combine(Retenidos, s.OutputQueue) })
+        foreach (var base_ in new[] { CarpetaCola(s.OutputQueue), Path.Combine(Retenidos, s.OutputQueue) })
         {
             var candidato = Path.Combine(base_, leaf);
             if (File.Exists(candidato)) return candidato;
@@ -99,6 +101,16 @@ public sealed class CarpetaSpoolSource : ISpoolSource
 
         throw new FileNotFoundException($"No se encontró el spool de prueba {leaf} en {s.OutputQueue}.");
     }
+
+    /// <summary>
+    /// La carpeta de la cola tal como se llama en disco, sin distinguir mayúsculas: las entradas
+    /// llevan la cola en mayúsculas y la carpeta puede estar en minúsculas.
+    /// </summary>
+    private string CarpetaCola(string cola) =>
+        (Directory.Exists(_raiz)
+            ? Directory.GetDirectories(_raiz, cola,
+                new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }).FirstOrDefault()
+            : null) ?? Path.Combine(_raiz, cola);
 
     private static SpoolEntry Entrada(string archivo, string cola)
     {

@@ -61,6 +61,9 @@ public sealed class MailKitEmailSender : IEmailSender, IAsyncDisposable
 
             if (!_smtp.IsConnected)
             {
+                // Cleared until authenticated: if the login fails, the next send reconnects and
+                // logs in again instead of using an unauthenticated connection.
+                _conectadoCon = null;
                 await _smtp.ConnectAsync(cfg.Servidor, cfg.Puerto,
                     cfg.StartTls ? MailKit.Security.SecureSocketOptions.StartTls
                                  : MailKit.Security.SecureSocketOptions.Auto, ct);

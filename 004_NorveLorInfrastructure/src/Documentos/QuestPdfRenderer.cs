@@ -31,7 +31,10 @@ public sealed class QuestPdfRenderer : IDocumentRenderer
         var carpeta = Path.Combine(AppContext.BaseDirectory, "Fuentes");
         if (Directory.Exists(carpeta))
             foreach (var f in Directory.GetFiles(carpeta, "*.ttf"))
-                QuestPDF.Drawing.FontManager.RegisterFontFromStream(File.OpenRead(f));
+            {
+                using var fuente = File.OpenRead(f);
+                QuestPDF.Drawing.FontManager.RegisterFontFromStream(fuente);
+            }
     }
 
     public Task<string> GenerarAsync(SpoolDocument documento, Regla regla, string nombreArchivo, CancellationToken ct)

@@ -151,6 +151,51 @@ public sealed class ConsolaTests
             .Any(x => x.Huella == spool.Huella && x.Hora > spool.Hora), "el spool no se reprocesó");
     }
 
+    /// <summary>
+    /// Pasa al servicio las lecturas de la consola; las que nombran <paramref name="lenta"/>
+    /// contestan un segundo más tarde.
+    /// </summary>
+    private static System.Net.HttpListener Intermediario(ServicioEnMarcha s, string lenta, out string url)
+    {
+        url = $"http://127.0.0.1:{ServicioEnMarcha.PuertoLibre()}/";
+        var escucha = new System.Net.HttpListener { Prefixes = { url } };
+        escucha.Start();
+        _ = Task.Run(async () =>
+        {
+            while (escucha.IsListening)
+            {
+                var c = await escucha.GetContextAsync();
+                _ = Task.Run(async () =>
+                {
+                    if (c.Request.RawUrl!.Contains(lenta)) await Task.Delay(1000);
+                    using var r = await s.Http.GetAsync(c.Request.RawUrl.TrimStart('/'));
+                    c.Response.ContentType = "application/json";
+                    await r.Content.CopyToAsync(c.Response.OutputStream);
+                    c.Response.Close();
+                });
+            }
+        });
+        return escucha;
+    }
+
+    [AvaloniaFact]
+    public async Task Spools_una_respuesta_tardia_no_pisa_el_detalle_elegido()
+    {
+        await using var s = await ServicioEnMarcha.IniciarAsync();
+        var lento = await SpoolProcesadoAsync(s, "factura_01.txt", Factura);
+        var elegido = await SpoolProcesadoAsync(s, "factura_02.txt", ["FACTURA 4", "CLIENTE: C000000002"]);
+        using var intermediario = Intermediario(s, "factura_01", out var url);
+        var vm = new SpoolsViewModel(new NorveLorApiClient(url));
+        await vm.AlMostrarAsync();
+
+        vm.Seleccionado = vm.Spools.Single(x => x.Huella == lento.Huella);
+        vm.Seleccionado = vm.Spools.Single(x => x.Huella == elegido.Huella);
+        await Esperar(s, () => vm.Documentos.Count == 1, "no se ve el detalle del spool elegido");
+        await Task.Delay(1500);
+        Assert.Equal(["C000000002"], vm.Documentos.Select(d => d.Clave));
+        Assert.Equal(elegido.Huella, vm.Detalle?.Resumen.Huella);
+    }
+
     [AvaloniaFact]
     public async Task Destinatarios_filtra_busca_guarda_y_elimina()
     {
@@ -162,8 +207,11 @@ public sealed class ConsolaTests
 
         vm.TipoFiltro = "UsuarioAs400";
         await Esperar(s, () => vm.Lista.Select(d => d.Clave).SequenceEqual(["PRUEBA"]), "el filtro por tipo no recargó");
+        // Como al importar: el cambio de filtro carga por su cuenta y enseguida se vuelve a cargar.
         vm.TipoFiltro = "Cliente";
-        await Esperar(s, () => vm.Lista.Count == 2, "el filtro por tipo no recargó");
+        await vm.CargarCommand.ExecuteAsync(null);
+        await Task.Delay(500);
+        Assert.Equal(["C000000001", "C000000002"], vm.Lista.Select(d => d.Clave));
 
         vm.NuevoCommand.Execute(null);
         vm.Clave = "C000000077";

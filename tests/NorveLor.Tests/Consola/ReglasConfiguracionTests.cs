@@ -1,6 +1,10 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using NorveLor.Core.Api;
 using NorveLor.Core.Modelos;
 using NorveLor.Servicios;
 using NorveLor.ViewModels;
@@ -59,6 +63,31 @@ public sealed class ReglasConfiguracionTests
         Assert.StartsWith("3 páginas → 3 documentos · 1 sin correo", vm.ResultadoPrueba);
         Assert.Equal(["C000000001", "C000000002", "C000000099"], vm.Prueba.Select(d => d.Clave));
         Assert.Equal("cliente.uno@empresa.example", vm.Prueba[0].Correos);
+    }
+
+    [AvaloniaFact]
+    public void Reglas_vista_previa_con_muchos_documentos_deja_ver_el_ultimo()
+    {
+        var vm = new ReglasViewModel(new NorveLorApiClient("http://127.0.0.1:9"));
+        vm.NuevaCommand.Execute(null);
+        for (var i = 1; i <= 30; i++)
+            vm.Prueba.Add(new VistaPreviaDocumentoDto($"C{i:000000000}", 1, $"cliente{i}@empresa.example"));
+        var ventana = new Window { Width = 1400, Height = 900, Content = new Views.ReglasView { DataContext = vm } };
+        ventana.Show();
+        var lista = ventana.GetVisualDescendants().OfType<ItemsControl>().Single(x => x.ItemsSource == vm.Prueba);
+        var ultima = lista.ContainerFromIndex(29)!;
+        // Dos pasadas: la primera desplaza la lista y la segunda el formulario que la contiene.
+        for (var i = 0; i < 2; i++)
+        {
+            ultima.BringIntoView();
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        var caja = ultima.GetTransformedBounds()!.Value;
+        var centro = caja.Bounds.TransformToAABB(caja.Transform).Center;
+        Assert.True(caja.Clip.Contains(centro), $"la última fila queda fuera de la vista ({centro} fuera de {caja.Clip})");
+        Assert.Equal(["C000000030", "cliente30@empresa.example"],
+            ultima.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t is not (null or "")).Take(2));
     }
 
     [Fact]

@@ -2,8 +2,11 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Extensions.Options;
+using NorveLor.Core.Abstracciones;
 using NorveLor.Core.Api;
 using NorveLor.Core.Modelos;
+using NorveLor.Infrastructure.Correo;
 
 namespace NorveLor.Tests.Servicio;
 
@@ -367,6 +370,26 @@ public sealed class ApiTestsDeCorreo(ApiTestsDeCorreo.Servicio f) : IClassFixtur
         Assert.False(r.Ok);
         Assert.StartsWith($"No se pudo llegar a 127.0.0.1:{puertoCerrado}: ", r.Mensaje);
     }
+
+    [Fact]
+    public async Task Correo_real_se_vuelve_a_autenticar_si_al_reconectar_la_clave_falla_una_vez()
+    {
+        using var servidor = new ServidorSmtpPrueba { PideClave = true, CortaTrasCadaCorreo = true };
+        await using var correo = new MailKitEmailSender(Options.Create(new SmtpOptions
+        {
+            Servidor = "127.0.0.1", Puerto = servidor.Puerto, StartTls = false, Usuario = "norvelor", Clave = "clave",
+            Remitente = "norvelor@x.example", CorreosPorMinuto = 0,
+        }));
+        Task Enviar(string para) => correo.EnviarAsync(new MensajeCorreo([para], [], "Factura", "Adjunta.", []), default);
+
+        await Enviar("uno@x.example");
+        // El servidor cortó la conexión: el envío siguiente lo descubre y falla.
+        await Assert.ThrowsAnyAsync<Exception>(() => Enviar("dos@x.example"));
+        servidor.RechazarClaves = 1;
+        await Assert.ThrowsAsync<MailKit.Security.AuthenticationException>(() => Enviar("tres@x.example"));
+        await Enviar("cuatro@x.example");
+        Assert.Equal(["uno@x.example", "cuatro@x.example"], servidor.Recibidos.Select(m => m.Para[0]));
+    }
 }
 
 /// <summary>Trabajos que cambian el modo del servicio o necesitan otro arranque: un servicio cada uno.</summary>
@@ -417,6 +440,9 @@ public sealed class ApiTestsDeAjustes
         Assert.Equal(new(false, "Indica la ruta del archivo SQLite."), await Llamar("probar", Sqlite(" ")));
         Assert.Equal(new(true, $"El archivo no existe todavía; se creará en {otra}.", false, false), await Llamar("probar", Sqlite(otra)));
         Assert.Equal(new(true, "Archivo SQLite accesible.", true, true), await Llamar("probar", Sqlite(inicial)));
+        var noEsBase = Path.Combine(s.Carpeta, "no-es-base.db");
+        File.WriteAllText(noEsBase, "esto no es una base SQLite");
+        Assert.StartsWith("No se pudo conectar: ", (await Llamar("probar", Sqlite(noEsBase))).Mensaje);
         Assert.StartsWith("No se pudo conectar: ", (await sqlProbar).Mensaje);
         Assert.StartsWith("No se pudo cambiar: ", (await sqlCambiar).Mensaje);
         Assert.EndsWith(". Se sigue usando la base anterior.", (await sqlCambiar).Mensaje);

@@ -135,7 +135,7 @@ public sealed class ProcesamientoTests
         var regla = new Regla
         {
             Nombre = "sim", Division = PorCliente, ModoSimulacion = true, CorreoSimulacion = "sim@x.example",
-            Destinatario = new() { Metodo = MetodoDestinatario.BuscarEnDirectorio },
+            Destinatario = new() { Metodo = MetodoDestinatario.BuscarEnDirectorio, CopiaOculta = "oculto@x.example" },
             AlTerminar = new() { SiTodoBien = AccionFinal.Borrar },
         };
 
@@ -143,8 +143,30 @@ public sealed class ProcesamientoTests
 
         Assert.Equal("sim@x.example:Simulado|:SinCorreo",
             string.Join("|", r.Documentos.Select(d => string.Join(";", d.Destinatarios) + ":" + d.Estado)));
+        Assert.Empty(MimeMessage.Load(Assert.Single(Directory.GetFiles(c.Smtp.CarpetaCorreos, "*.eml"))).Bcc);
         Assert.True(File.Exists(Path.Combine(c.Carpeta, "spool", "PRUEBAS", "listado.txt")));
         Assert.Equal(0, await c.Procesador.EjecutarCicloAsync(default));
+    }
+
+    [Fact]
+    public async Task Carpetas_de_cola_en_minusculas_y_un_mismo_archivo_en_dos_colas_se_procesan_y_se_borran()
+    {
+        using var c = new Composicion();
+        c.Opciones.Colas = ["pruebas", "OTRA"];
+        c.DejarSpool("pruebas", "listado.txt", ["LINEA"]);
+        c.DejarSpool("otra", "listado.txt", ["LINEA"]);
+        // Otra hora de creación: la huella de un spool de carpeta no lleva la cola.
+        File.SetLastWriteTime(Path.Combine(c.Carpeta, "spool", "otra", "listado.txt"), DateTime.Now.AddMinutes(-1));
+        await c.Reglas.GuardarAsync(new Regla
+        {
+            Nombre = "borrar", Destinatario = new() { Metodo = MetodoDestinatario.CorreoFijo, CorreosFijos = "a@x.example" },
+            AlTerminar = new() { SiTodoBien = AccionFinal.Borrar },
+        }, default);
+
+        Assert.Equal(2, await c.Procesador.EjecutarCicloAsync(default));
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(c.Carpeta, "spool", "_borrados")).Length);
+        Assert.DoesNotContain(Directory.GetFiles(Path.Combine(c.Carpeta, "spool"), "*.txt", SearchOption.AllDirectories),
+            f => !f.Contains("_borrados"));
     }
 
     [Theory]

@@ -6,8 +6,8 @@ using System.Text;
 namespace NorveLor.Tests.Servicio;
 
 /// <summary>
-/// Servidor SMTP mínimo en 127.0.0.1 (sin TLS ni autenticación) que guarda cada mensaje que
-/// recibe: remitente, destinatarios y el texto de DATA.
+/// Servidor SMTP mínimo en 127.0.0.1 (sin TLS; autenticación AUTH PLAIN si se pide) que guarda
+/// cada mensaje que recibe: remitente, destinatarios y el texto de DATA.
 /// </summary>
 public sealed class ServidorSmtpPrueba : IDisposable
 {
@@ -21,6 +21,15 @@ public sealed class ServidorSmtpPrueba : IDisposable
     }
 
     public int Puerto => ((IPEndPoint)_escucha.LocalEndpoint).Port;
+
+    /// <summary>Pide autenticarse (AUTH PLAIN, con cualquier clave) antes de aceptar un correo.</summary>
+    public bool PideClave { get; init; }
+
+    /// <summary>Cuántos de los próximos intentos de autenticación rechaza.</summary>
+    public int RechazarClaves { get; set; }
+
+    /// <summary>Corta la conexión después de cada correo, como un servidor que cierra las inactivas.</summary>
+    public bool CortaTrasCadaCorreo { get; init; }
 
     public ConcurrentQueue<(string De, string[] Para, string Datos)> Recibidos { get; } = new();
 
@@ -42,6 +51,7 @@ public sealed class ServidorSmtpPrueba : IDisposable
         using var escritor = new StreamWriter(flujo, new UTF8Encoding(false)) { NewLine = "\r\n", AutoFlush = true };
         string de = "";
         var para = new List<string>();
+        var autenticado = false;
         try
         {
             await escritor.WriteLineAsync("220 localhost");
@@ -53,6 +63,22 @@ public sealed class ServidorSmtpPrueba : IDisposable
                     await escritor.WriteLineAsync("221 adios");
                     return;
                 }
+                if (PideClave && orden == "EHLO")
+                {
+                    await escritor.WriteLineAsync("250-localhost\r\n250 AUTH PLAIN");
+                    continue;
+                }
+                if (orden == "AUTH")
+                {
+                    autenticado = RechazarClaves-- <= 0;
+                    await escritor.WriteLineAsync(autenticado ? "235 dentro" : "535 clave rechazada");
+                    continue;
+                }
+                if (PideClave && !autenticado && orden == "MAIL")
+                {
+                    await escritor.WriteLineAsync("530 falta autenticarse");
+                    continue;
+                }
                 if (orden == "DATA")
                 {
                     await escritor.WriteLineAsync("354 termine con un punto");
@@ -61,6 +87,11 @@ public sealed class ServidorSmtpPrueba : IDisposable
                         datos.AppendLine(l);
                     Recibidos.Enqueue((de, [.. para], datos.ToString()));
                     para.Clear();
+                    if (CortaTrasCadaCorreo)
+                    {
+                        await escritor.WriteLineAsync("250 ok");
+                        return;
+                    }
                 }
                 else if (orden == "MAIL")
                     de = Direccion(linea);
