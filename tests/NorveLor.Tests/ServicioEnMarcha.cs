@@ -35,7 +35,7 @@ public sealed class ServicioEnMarcha : IAsyncDisposable
             while (!File.Exists(Path.Combine(dir.FullName, "NorveLor.slnx")))
                 dir = dir.Parent!;
             var config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-            return Path.Combine(dir.FullName, "005_NorveLorService", "bin", config, "net10.0");
+            return Path.Combine(dir.FullName, "NorveLor.Service", "bin", config, "net10.0");
         }
     }
 
