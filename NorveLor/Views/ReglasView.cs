@@ -6,7 +6,7 @@ public partial class ReglasView : UserControl
 {
     public ReglasView()
     {
-        // There is no ReglasView.axaml: the layout is built in code (ReglasView.2).
+        // There is no ReglasView.axaml: the layout is built in code (ReglasView.Contenido.cs).
         ConstruirContenido();
     }
 }
