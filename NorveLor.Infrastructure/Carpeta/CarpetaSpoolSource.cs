@@ -14,12 +14,12 @@ public sealed class CarpetaSpoolSource : ISpoolSource
 
     public CarpetaSpoolSource(IOptions<CarpetaOptions> opciones, ILogger<CarpetaSpoolSource> log)
     {
-        this._opciones = opciones;
+        _opciones = opciones;
         _log = log;
     }
 
-    private string _raiz => Path.GetFullPath(_opciones.Value.Entrada);
-    private string Retenidos => Path.Combine(_raiz, "_retenidos");
+    private string Raiz => Path.GetFullPath(_opciones.Value.Entrada);
+    private string Retenidos => Path.Combine(Raiz, "_retenidos");
 
     public Task<IReadOnlyList<SpoolEntry>> ListarListosAsync(IEnumerable<string> colas, CancellationToken ct)
     {
@@ -65,10 +65,10 @@ public sealed class CarpetaSpoolSource : ISpoolSource
     }
 
     public Task BorrarAsync(SpoolEntry s, CancellationToken ct)
-        => MoverA(s, Path.Combine(_raiz, "_borrados"));
+        => MoverA(s, Path.Combine(Raiz, "_borrados"));
 
     public Task MoverAsync(SpoolEntry s, string cola, CancellationToken ct)
-        => MoverA(s, Path.Combine(_raiz, "_" + cola.ToUpperInvariant()));
+        => MoverA(s, Path.Combine(Raiz, "_" + cola.ToUpperInvariant()));
 
     private Task MoverA(SpoolEntry s, string carpeta)
     {
@@ -89,17 +89,17 @@ public sealed class CarpetaSpoolSource : ISpoolSource
         // el JOBNAME lo ponemos así: <número>/<usuario>/<nombre-del-archivo>
         // el nombre del archivo es la última parte
         var partes = s.JobName.Split('/');
-        var leaf = partes[^1] + ".txt";
+        var archivo = partes[^1] + ".txt";
 
         // The queue folder is searched before the held folder. A file found in neither throws
         // FileNotFoundException.
-        foreach (var base_ in new[] { CarpetaCola(s.OutputQueue), Path.Combine(Retenidos, s.OutputQueue) })
+        foreach (var carpeta in new[] { CarpetaCola(s.OutputQueue), Path.Combine(Retenidos, s.OutputQueue) })
         {
-            var candidato = Path.Combine(base_, leaf);
+            var candidato = Path.Combine(carpeta, archivo);
             if (File.Exists(candidato)) return candidato;
         }
 
-        throw new FileNotFoundException($"No se encontró el spool de prueba {leaf} en {s.OutputQueue}.");
+        throw new FileNotFoundException($"No se encontró el spool de prueba {archivo} en {s.OutputQueue}.");
     }
 
     /// <summary>
@@ -107,10 +107,10 @@ public sealed class CarpetaSpoolSource : ISpoolSource
     /// llevan la cola en mayúsculas y la carpeta puede estar en minúsculas.
     /// </summary>
     private string CarpetaCola(string cola) =>
-        (Directory.Exists(_raiz)
-            ? Directory.GetDirectories(_raiz, cola,
+        (Directory.Exists(Raiz)
+            ? Directory.GetDirectories(Raiz, cola,
                 new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }).FirstOrDefault()
-            : null) ?? Path.Combine(_raiz, cola);
+            : null) ?? Path.Combine(Raiz, cola);
 
     private static SpoolEntry Entrada(string archivo, string cola)
     {

@@ -25,7 +25,7 @@ public sealed class MailKitEmailSender : IEmailSender, IAsyncDisposable
 
     public MailKitEmailSender(IOptions<SmtpOptions> opciones) => _opciones = opciones;
 
-    private SmtpOptions _cfg => _opciones.Value;
+    private SmtpOptions Opciones => _opciones.Value;
 
     public async Task EnviarAsync(MensajeCorreo m, CancellationToken ct)
     {
@@ -33,18 +33,18 @@ public sealed class MailKitEmailSender : IEmailSender, IAsyncDisposable
         try
         {
             // Ritmo: respeta el tope configurado
-            if (_cfg.CorreosPorMinuto > 0)
+            if (Opciones.CorreosPorMinuto > 0)
             {
                 // The minimum gap between sends: 25 per minute gives 2.4 s. Zero or less disables
                 // pacing.
-                var minimo = TimeSpan.FromMinutes(1d / _cfg.CorreosPorMinuto);
+                var minimo = TimeSpan.FromMinutes(1d / Opciones.CorreosPorMinuto);
                 // MinValue on the first send makes the elapsed time huge, so there is no wait.
                 var espera = minimo - (DateTime.UtcNow - _ultimoEnvio);
                 if (espera > TimeSpan.Zero) await Task.Delay(espera, ct);
             }
 
             var msg = new MimeMessage();
-            msg.From.Add(new MailboxAddress(_cfg.NombreRemitente, _cfg.Remitente));
+            msg.From.Add(new MailboxAddress(Opciones.NombreRemitente, Opciones.Remitente));
             foreach (var p in m.Para) msg.To.Add(MailboxAddress.Parse(p));
             foreach (var o in m.CopiaOculta) msg.Bcc.Add(MailboxAddress.Parse(o));
             msg.Subject = m.Asunto;
@@ -53,7 +53,7 @@ public sealed class MailKitEmailSender : IEmailSender, IAsyncDisposable
             msg.Body = cuerpo.ToMessageBody();
 
             // Conexión + autenticación. Se reconecta si la configuración cambió.
-            var cfg = _cfg;
+            var cfg = Opciones;
             // Compared by reference, so a new options instance forces a reconnect even with equal
             // values.
             if (_smtp.IsConnected && !ReferenceEquals(_conectadoCon, cfg))

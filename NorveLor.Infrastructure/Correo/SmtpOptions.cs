@@ -2,7 +2,7 @@ namespace NorveLor.Infrastructure.Correo;
 
 public sealed class SmtpOptions
 {
-    /// <summary>Smtp = envía de verdad. CarpetaEml = solo guarda el correo como .eml.</summary>
+    /// <summary>Smtp = envía de verdad. Carpeta = solo guarda el correo como .eml.</summary>
     public string Modo { get; set; } = "Smtp";
     public string CarpetaCorreos { get; set; } = "correos-prueba";
 

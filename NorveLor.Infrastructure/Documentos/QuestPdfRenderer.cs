@@ -40,7 +40,7 @@ public sealed class QuestPdfRenderer : IDocumentRenderer
     public Task<string> GenerarAsync(SpoolDocument documento, Regla regla, string nombreArchivo, CancellationToken ct)
     {
         if (regla.Salida.Formato == FormatoSalida.Excel)
-            throw new NotSupportedException("Excel se implementa en la fase 3 (ClosedXML + mapa de columnas).");
+            throw new NotSupportedException("Excel lo genera ExcelRenderer (ClosedXML + mapa de columnas).");
 
         Directory.CreateDirectory(_cfg.CarpetaSalida);
         var ruta = Path.GetFullPath(Path.Combine(_cfg.CarpetaSalida, nombreArchivo));
@@ -50,9 +50,9 @@ public sealed class QuestPdfRenderer : IDocumentRenderer
         // the page-one image is reused; without _p1 page one has none.
         if (regla.Salida.Formato == FormatoSalida.Pdf && !string.IsNullOrWhiteSpace(regla.Salida.Plantilla))
         {
-            var ruta_ = Path.Combine(_cfg.CarpetaPlantillas, regla.Salida.Plantilla);
-            fondo1 = File.Exists(ruta_ + "_p1.png") ? ruta_ + "_p1.png" : null;
-            fondoN = File.Exists(ruta_ + "_pn.png") ? ruta_ + "_pn.png" : fondo1;
+            var plantilla = Path.Combine(_cfg.CarpetaPlantillas, regla.Salida.Plantilla);
+            fondo1 = File.Exists(plantilla + "_p1.png") ? plantilla + "_p1.png" : null;
+            fondoN = File.Exists(plantilla + "_pn.png") ? plantilla + "_pn.png" : fondo1;
         }
 
         // Auto-fit: la página se llena al ancho y alto reales de cada documento.
@@ -62,11 +62,11 @@ public sealed class QuestPdfRenderer : IDocumentRenderer
         // 705.6 x 525.6 pt is Letter landscape (792 x 612) minus 1.2 in each way. Monospace glyphs
         // are about 0.6 em wide, with a floor of 80 columns: 132 columns gives 705.6/79.2 ≈ 8.9
         // pt.
-        var porAncho = 705.600f / (Math.Max(columnasAncho, 80) * 0.6f);
+        var porAncho = 705.6f / (Math.Max(columnasAncho, 80) * 0.6f);
         // Each line takes size x 1.15 x 1.2; 60 lines gives 525.6/82.8 ≈ 6.35 pt. The result is
         // clamped to 4.5-10 pt.
-        var porAlto = 525.600f / (Math.Max(columnasReales, 1) * 1.15f * 1.2f);
-        var tamano = (float)Math.Clamp(Math.Min(porAncho, porAlto), 4.5f, 10f);
+        var porAlto = 525.6f / (Math.Max(columnasReales, 1) * 1.15f * 1.2f);
+        var tamano = Math.Clamp(Math.Min(porAncho, porAlto), 4.5f, 10f);
 
         Document.Create(doc =>
         {

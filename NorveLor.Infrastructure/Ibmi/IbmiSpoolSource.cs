@@ -32,7 +32,7 @@ public sealed partial class IbmiSpoolSource : ISpoolSource
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
     }
 
-    private IbmiOptions _cfg => _opciones.Value;
+    private IbmiOptions Opciones => _opciones.Value;
 
     public async Task<IReadOnlyList<SpoolEntry>> ListarListosAsync(
         IEnumerable<string> colas, CancellationToken ct)
@@ -44,7 +44,7 @@ public sealed partial class IbmiSpoolSource : ISpoolSource
         if (qs.Length == 0)
             return [];
 
-        var c = _cfg;
+        var c = Opciones;
         string sql = $"""
             SELECT {c.Txt("JOB_NAME", 28)}, {c.Txt("SPOOLED_FILE_NAME", 10)}, FILE_NUMBER,
                    {c.Txt("OUTPUT_QUEUE_NAME", 10)}, {c.Txt("OUTPUT_QUEUE_LIBRARY_NAME", 10)},
@@ -55,7 +55,7 @@ public sealed partial class IbmiSpoolSource : ISpoolSource
             ORDER BY CREATE_TIMESTAMP
             """;
 
-        await using var cn = await _cfg.AbrirAsync(ct);
+        await using var cn = await Opciones.AbrirAsync(ct);
         await using var cmd = cn.CreateCommand();
         cmd.CommandText = sql;
 
@@ -86,16 +86,16 @@ public sealed partial class IbmiSpoolSource : ISpoolSource
     {
         // The function name is placed straight into the SQL text, so it must be a SCHEMA.FUNCTION
         // name that FuncionRegex accepts.
-        string funcion = ValidarFuncion(_cfg.FuncionDatosSpool);
+        string funcion = ValidarFuncion(Opciones.FuncionDatosSpool);
         string sql = $"""
-            SELECT {_cfg.Txt("SPOOLED_DATA", 400)}
+            SELECT {Opciones.Txt("SPOOLED_DATA", 400)}
             FROM TABLE({funcion}(JOB_NAME => {Literal(ValidarJob(s.JobName))},
                                  SPOOLED_FILE_NAME => {Literal(Validar(s.SpoolName))},
                                  SPOOLED_FILE_NUMBER => {s.FileNumber}))
             ORDER BY ORDINAL_POSITION
             """;
 
-        await using var cn = await _cfg.AbrirAsync(ct);
+        await using var cn = await Opciones.AbrirAsync(ct);
         await using var cmd = cn.CreateCommand();
         cmd.CommandText = sql;
 
@@ -135,7 +135,7 @@ public sealed partial class IbmiSpoolSource : ISpoolSource
 
     private async Task ComandoAsync(string comando, CancellationToken ct)
     {
-        await using var cn = await _cfg.AbrirAsync(ct);
+        await using var cn = await Opciones.AbrirAsync(ct);
         await using var cmd = cn.CreateCommand();
         // The CL command is passed as one SQL string literal, with its quotes doubled. The log
         // line is written only after the call succeeds. Any failure propagates without being

@@ -7,7 +7,7 @@ using System.Data.Odbc;
 
 namespace NorveLor.Infrastructure.Ibmi;
 
-/// <summary>Lo que está en Directorios.json (compartido por todas las reglas).</summary>
+/// <summary>Lo que está en la sección Directorio de appsettings.json (compartido por todas las reglas).</summary>
 public sealed class DirectorioOptions
 {
     /// <summary>
@@ -16,7 +16,7 @@ public sealed class DirectorioOptions
     public Dictionary<string, string> Conexiones { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
 
-/// <summary>Resuelve destinatarios por SQL o desde directorio JSON/SQL.</summary>
+/// <summary>Resuelve destinatarios por SQL o desde el directorio de correos.</summary>
 public sealed class SqlRecipientResolver : IRecipientResolver
 {
     private IOptions<DirectorioOptions> _opciones;
@@ -58,7 +58,7 @@ public sealed class SqlRecipientResolver : IRecipientResolver
 
         var resultado = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
 
-        // A name found in Directorios.json gets a new ODBC connection; a null or unknown name
+        // A name found in the Directorio section gets a new ODBC connection; a null or unknown name
         // falls back to the IBM i connection.
         await using DbConnection cn = cfg.Conexion != null && d.Conexiones.TryGetValue(cfg.Conexion, out var cs)
             ? new OdbcConnection(cs)
@@ -91,9 +91,9 @@ public sealed class SqlRecipientResolver : IRecipientResolver
 
                 // Keys are trimmed and compared case-insensitively, so rows from different blocks
                 // merge; repeated addresses are kept.
-                if (!resultado.TryGetValue(clave, out var lst2))
-                    resultado[clave] = lst2 = [];
-                lst2.AddRange(correos);
+                if (!resultado.TryGetValue(clave, out var correosClave))
+                    resultado[clave] = correosClave = [];
+                correosClave.AddRange(correos);
             }
         }
         // Keys that returned no rows are absent from the result.
