@@ -18,7 +18,7 @@ public static class Rutas
         var variable = Environment.GetEnvironmentVariable("NORVELOR_BASE");
         // The variable is used only if it names an existing directory. Otherwise the executable's
         // folder is used, and a relative value is resolved against the current directory.
-        return string.IsNullOrEmpty(variable) is false && Directory.Exists(variable)
+        return !string.IsNullOrEmpty(variable) && Directory.Exists(variable)
             ? Path.GetFullPath(variable)
             : AppContext.BaseDirectory;
     }

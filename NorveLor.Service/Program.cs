@@ -17,21 +17,21 @@ public class Program
 {
     static async Task Main(string[] args)
     {
-    var m = WebApplication.CreateBuilder(new WebApplicationOptions
+    var builder = WebApplication.CreateBuilder(new WebApplicationOptions
     {
         Args = args,
         ContentRootPath = Rutas.Base
     });
 
     // Corre como servicio de Windows (y como demonio de systemd en Linux).
-    m.Host.UseWindowsService(o => o.ServiceName = "NorveLor")
+    builder.Host.UseWindowsService(o => o.ServiceName = "NorveLor")
         .UseSystemd();
     Directory.SetCurrentDirectory(Rutas.Base);
 
-    var cfg = m.Configuration;
-    m.Services.Configure<NorveLor.Infrastructure.Ibmi.DirectorioOptions>(cfg.GetSection("Directorio"));
+    var cfg = builder.Configuration;
+    builder.Services.Configure<DirectorioOptions>(cfg.GetSection("Directorio"));
 
-    m.Services.Configure<DocumentosOptions>(cfg.GetSection("Documentos"));
+    builder.Services.Configure<DocumentosOptions>(cfg.GetSection("Documentos"));
 
     // La carpeta de datos sale de la configuración de arranque.
     var carpetaDatos = InicioBaseDatos.CarpetaDatos(cfg);
@@ -39,55 +39,55 @@ public class Program
     // La conexión a la base de datos se guarda en la carpeta de datos; si no hay ninguna,
     // se usa SQLite por defecto.
     var almacen = new AlmacenConfiguracion(carpetaDatos);
-    m.Services.AddSingleton(almacen);
-    m.Services.AddSingleton<ConexionActual>(
+    builder.Services.AddSingleton(almacen);
+    builder.Services.AddSingleton<ConexionActual>(
         new ConexionActual(almacen.Leer() ?? ConfiguracionBaseDatos.SqlitePorDefecto(carpetaDatos)));
-    m.Services.AddSingleton<MigradorBaseDatos>();
-    m.Services.AddSingleton<CambioBaseDatos>();
+    builder.Services.AddSingleton<MigradorBaseDatos>();
+    builder.Services.AddSingleton<CambioBaseDatos>();
     // Persistencia: repositorios sobre la base de datos configurada.
-    m.Services.AddSingleton<EfReglaRepository>();
-    m.Services.AddSingleton<IReglaRepository>(sp => sp.GetRequiredService<EfReglaRepository>());
-    m.Services.AddSingleton<EfDirectorioCorreos>();
-    m.Services.AddSingleton<IDirectorioCorreos>(sp => sp.GetRequiredService<EfDirectorioCorreos>());
-    m.Services.AddSingleton<EfProcessingLog>();
-    m.Services.AddSingleton<IProcessingLog>(sp => sp.GetRequiredService<EfProcessingLog>());
+    builder.Services.AddSingleton<EfReglaRepository>();
+    builder.Services.AddSingleton<IReglaRepository>(sp => sp.GetRequiredService<EfReglaRepository>());
+    builder.Services.AddSingleton<EfDirectorioCorreos>();
+    builder.Services.AddSingleton<IDirectorioCorreos>(sp => sp.GetRequiredService<EfDirectorioCorreos>());
+    builder.Services.AddSingleton<EfProcessingLog>();
+    builder.Services.AddSingleton<IProcessingLog>(sp => sp.GetRequiredService<EfProcessingLog>());
     var ajustes = new AjustesServicio(cfg, carpetaDatos);
-    m.Services.AddSingleton(ajustes);
+    builder.Services.AddSingleton(ajustes);
 
     // Opciones configurables; IOptions lee siempre los ajustes vivos y no congela los valores.
-    m.Services.AddSingleton<IOptions<IbmiOptions>>(new OpcionesVivas<IbmiOptions>(() => ajustes.Ibmi));
-    m.Services.AddSingleton<IOptions<SmtpOptions>>(new OpcionesVivas<SmtpOptions>(() => ajustes.Smtp));
-    m.Services.AddSingleton<IOptions<CarpetaOptions>>(new OpcionesVivas<CarpetaOptions>(() => ajustes.Carpeta));
-    m.Services.AddSingleton(ajustes.Procesamiento);
+    builder.Services.AddSingleton<IOptions<IbmiOptions>>(new OpcionesVivas<IbmiOptions>(() => ajustes.Ibmi));
+    builder.Services.AddSingleton<IOptions<SmtpOptions>>(new OpcionesVivas<SmtpOptions>(() => ajustes.Smtp));
+    builder.Services.AddSingleton<IOptions<CarpetaOptions>>(new OpcionesVivas<CarpetaOptions>(() => ajustes.Carpeta));
+    builder.Services.AddSingleton(ajustes.Procesamiento);
 
-    m.Services.AddSingleton<IbmiSpoolSource>();
-    m.Services.AddSingleton<CarpetaSpoolSource>();
+    builder.Services.AddSingleton<IbmiSpoolSource>();
+    builder.Services.AddSingleton<CarpetaSpoolSource>();
     // Origen de spools: AS/400 o carpeta de pruebas, según la opción elegida.
-    m.Services.AddSingleton<ISpoolSource, OrigenSeleccionable>();
+    builder.Services.AddSingleton<ISpoolSource, OrigenSeleccionable>();
 
     // Correo: SMTP de verdad o a carpeta, según la opción elegida.
-    m.Services.AddSingleton<MailKitEmailSender>();
-    m.Services.AddSingleton<CarpetaEmailSender>();
-    m.Services.AddSingleton<IEmailSender, CorreoSeleccionable>();
-    m.Services.AddSingleton<IRecipientResolver, SqlRecipientResolver>();
+    builder.Services.AddSingleton<MailKitEmailSender>();
+    builder.Services.AddSingleton<CarpetaEmailSender>();
+    builder.Services.AddSingleton<IEmailSender, CorreoSeleccionable>();
+    builder.Services.AddSingleton<IRecipientResolver, SqlRecipientResolver>();
 
     // Salida PDF estética con QuestPDF
-    m.Services.AddSingleton<QuestPdfRenderer>();
-    m.Services.AddSingleton<ExcelRenderer>();
-    m.Services.AddSingleton<IDocumentRenderer, DocumentRenderer>();
-    m.Services.AddSingleton<SpoolProcessor>();
-    m.Services.AddSingleton<EstadoServicio>();
-    m.Services.AddHostedService<SpoolWorker>();
+    builder.Services.AddSingleton<QuestPdfRenderer>();
+    builder.Services.AddSingleton<ExcelRenderer>();
+    builder.Services.AddSingleton<IDocumentRenderer, DocumentRenderer>();
+    builder.Services.AddSingleton<SpoolProcessor>();
+    builder.Services.AddSingleton<EstadoServicio>();
+    builder.Services.AddHostedService<SpoolWorker>();
 
     // Licencia
-    m.Services.AddSingleton(new ServicioLicencia(carpetaDatos));
-    m.Services.AddHostedService<LicenciaWorker>();
+    builder.Services.AddSingleton(new ServicioLicencia(carpetaDatos));
+    builder.Services.AddHostedService<LicenciaWorker>();
 
     // Enums como texto ("Correo", "Ok"…) en lugar de números (1, 5…)
-    m.Services.ConfigureHttpJsonOptions(o =>
+    builder.Services.ConfigureHttpJsonOptions(o =>
         o.SerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 
-    var app = m.Build();
+    var app = builder.Build();
 
     // Antes de atender: prepara la base.
     await InicioBaseDatos.PrepararAsync(app.Services);
@@ -100,7 +100,7 @@ public class Program
             ctx.Request.Path.StartsWithSegments("/api") &&
             ctx.Request.Headers["X-Api-Key"] != claveApi)
         {
-            ctx.Response.StatusCode = 401;
+            ctx.Response.StatusCode = StatusCodes.Status401Unauthorized;
             await ctx.Response.WriteAsync("Clave de API incorrecta.");
             return;
         }
@@ -112,15 +112,15 @@ public class Program
     api.MapGet("/estado", async (EstadoServicio estado, IProcessingLog log, OpcionesProcesamiento op, AjustesServicio aj, CancellationToken ct) =>
     {
         var hoy = (await log.RecientesAsync(1000, ct)).Where(r => r.Inicio.Date == DateTime.Today).ToList();
-        bool pru = !aj.UsarAs400;
+        bool modoPrueba = !aj.UsarAs400;
         return new EstadoServicioDto(
-            estado.As400Conectado, pru ? "MODO PRUEBA" : aj.Ibmi.Nombre, op.Colas.Length,
+            estado.As400Conectado, modoPrueba ? "MODO PRUEBA" : aj.Ibmi.Nombre, op.Colas.Length,
             hoy.Count,
             hoy.Sum(r => r.Documentos.Count),
             hoy.Sum(r => r.Enviados),
             hoy.Sum(r => r.SinCorreo + r.Rechazados) + hoy.Count(r => r.Error is not null),
             estado.ActivoDesde, estado.PausadoManual, estado.UltimoError,
-            pru ? "Carpeta de prueba" : "AS/400", estado.SinLicencia);
+            modoPrueba ? "Carpeta de prueba" : "AS/400", estado.SinLicencia);
     });
 
     api.MapPost("/servicio/pausar", (EstadoServicio e) => { e.PausadoManual = true; return Results.Ok(); });
@@ -423,7 +423,7 @@ public class Program
     app.Run();
     }
 
-    static string Nombre(string clave) => clave switch { "_TODO" => "(completo)", "_INTERNO" => "(interno)", _ => clave };
+    static string Nombre(string clave) => clave switch { DocumentSplitter.Todo => "(completo)", DocumentSplitter.Interno => "(interno)", _ => clave };
 
     static SpoolResumenDto Resumen(ResultadoSpool r) => new(
         r.Spool.Huella, r.Spool.SpoolName, r.Spool.OutputQueue, r.Regla, r.Documentos.Count,
