@@ -3,15 +3,14 @@ namespace NorveLor.Data;
 using Microsoft.EntityFrameworkCore;
 using NorveLor.Core.Abstracciones;
 
-/// <summary>Estudiantes/maestros vs correos, via EF.</summary>
+/// <summary>Directorio de correos por tipo y clave, guardado en la base (EF).</summary>
 public sealed class EfDirectorioCorreos : IDirectorioCorreos
 {
     private readonly ConexionActual _conexion;
 
-    /// <summary>Full constructor.</summary>
     public EfDirectorioCorreos(ConexionActual conexion) => _conexion = conexion;
 
-    /// <summary>Busca.</summary>
+    /// <summary>Correos de una clave; vacío si no está en el directorio.</summary>
     public async Task<IReadOnlyList<string>> BuscarAsync(
             TipoDirectorio tipo, string clave, CancellationToken ct)
     {
@@ -27,8 +26,8 @@ public sealed class EfDirectorioCorreos : IDirectorioCorreos
             : fila.Correos.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     }
 
-    /// <summary>Busca muchas claves en UNA consulta: el nombre del alumno para un bloque completo no
-    /// puede costar una consulta por persona mientras se escribe de corrido.</summary>
+    /// <summary>Busca muchas claves a la vez, una consulta por bloque: las claves de un spool entero
+    /// no pueden costar una consulta por documento.</summary>
     public async Task<IReadOnlyDictionary<string, IReadOnlyList<string>>> BuscarVariosAsync(
         TipoDirectorio tipo, IReadOnlyCollection<string> claves, CancellationToken ct)
     {
@@ -38,7 +37,7 @@ public sealed class EfDirectorioCorreos : IDirectorioCorreos
         await using DravonixDbContext db = _conexion.CrearContexto();
         string t = tipo.ToString();
         string[] mayus = [.. claves.Select(c => c.Trim().ToUpper())];
-        // SQL IN, de a 500: las pocas filas de la escuela son un trámite barato.
+        // SQL IN, de a 500 claves por consulta.
         for (int i = 0; i < mayus.Length; i += 500)
         {
             // Each batch of up to 500 keys is its own query, so 1200 keys take three round trips.
@@ -53,7 +52,7 @@ public sealed class EfDirectorioCorreos : IDirectorioCorreos
         return res;
     }
 
-    /// <summary>Lista Async.</summary>
+    /// <summary>Entradas del directorio, filtradas por tipo y por texto en la clave o los correos.</summary>
     public async Task<IReadOnlyList<DestinatarioFila>> ListarAsync(string? tipo, string? texto, CancellationToken ct)
     {
         await using DravonixDbContext db = _conexion.CrearContexto();
@@ -65,14 +64,14 @@ public sealed class EfDirectorioCorreos : IDirectorioCorreos
         return await q.OrderBy(d => d.Tipo).ThenBy(d => d.Clave).Take(2000).ToListAsync(ct);
     }
 
-    /// <inheritdoc />
+    /// <summary>Borra una entrada por su id.</summary>
     public async Task EliminarAsync(long id, CancellationToken ct)
     {
         await using DravonixDbContext db = _conexion.CrearContexto();
         await db.Destinatarios.Where(d => d.Id == id).ExecuteDeleteAsync(ct);
     }
 
-    /// <inheritdoc />
+    /// <summary>Alta o modificación de una entrada por tipo y clave.</summary>
     public async Task GuardarAsync(TipoDirectorio tipo, string clave, string correos, CancellationToken ct)
     {
         await using DravonixDbContext db = _conexion.CrearContexto();

@@ -9,7 +9,7 @@ public sealed record DestinatarioDto(long Id, string Tipo, string Clave, string 
 /// <summary>Solicitud de reenvío manual de un archivo.</summary>
 public sealed record ReenvioDto(string Correos);
 
-/// <summary>Archivo en cuarentena expuesto por la API.</summary>
+/// <summary>Documento generado, tal como lo lista la búsqueda en el archivo.</summary>
 public sealed record ArchivoItemDto(long Id, string Huella, string Spool, string Clave,
     string Destinatarios, string Estado, System.DateTime Fecha, string? NombreArchivo = null);
 
