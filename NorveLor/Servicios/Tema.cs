@@ -55,13 +55,13 @@ public sealed class Tema
     /// Color.Parse throws on an invalid string. The alpha is replaced only when one is given, for
     /// example ("#336699", 128) gives #80336699. Otherwise the parsed alpha is kept.
     /// </summary>
-    internal static Color C(string hex, byte? alfa = null)
+    internal static Color ColorDe(string hex, byte? alfa = null)
     {
         var c = Color.Parse(hex);
         return alfa is { } a ? Color.FromArgb(a, c.R, c.G, c.B) : c;
     }
 
-    internal static SolidColorBrush Pincel(string hex, byte? alfa = null) => new(C(hex, alfa));
+    internal static SolidColorBrush Pincel(string hex, byte? alfa = null) => new(ColorDe(hex, alfa));
 
     /// <summary>
     /// The gradient runs diagonally from top-left to bottom-right, with the middle colour placed
@@ -74,9 +74,9 @@ public sealed class Tema
             EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative),
             GradientStops =
             {
-                new GradientStop(C(a), 0),
-                new GradientStop(C(b), 0.55),
-                new GradientStop(C(c), 1),
+                new GradientStop(ColorDe(a), 0),
+                new GradientStop(ColorDe(b), 0.55),
+                new GradientStop(ColorDe(c), 1),
             },
         };
 }

@@ -17,8 +17,8 @@ public static class Temas
     private static RadialGradientBrush Mancha(string hex, byte alfa)
     {
         var g = new RadialGradientBrush();
-        g.GradientStops.Add(new GradientStop(Tema.C(hex, alfa), 0));
-        g.GradientStops.Add(new GradientStop(Tema.C(hex, 0), 1));
+        g.GradientStops.Add(new GradientStop(Tema.ColorDe(hex, alfa), 0));
+        g.GradientStops.Add(new GradientStop(Tema.ColorDe(hex, 0), 1));
         return g;
     }
 
@@ -48,15 +48,15 @@ public static class Temas
 
         app.RequestedThemeVariant = t.Oscuro ? ThemeVariant.Dark : ThemeVariant.Light;
 
-        r["SystemAccentColor"] = Tema.C(t.Acento, null);
+        r["SystemAccentColor"] = Tema.ColorDe(t.Acento, null);
         // Every darker accent step gets the hover colour and every lighter step the base accent,
         // so controls see two shades instead of a graded ramp.
-        r["SystemAccentColorDark1"] = Tema.C(t.AcentoHover, null);
-        r["SystemAccentColorDark2"] = Tema.C(t.AcentoHover, null);
-        r["SystemAccentColorDark3"] = Tema.C(t.AcentoHover, null);
-        r["SystemAccentColorLight1"] = Tema.C(t.Acento, null);
-        r["SystemAccentColorLight2"] = Tema.C(t.Acento, null);
-        r["SystemAccentColorLight3"] = Tema.C(t.Acento, null);
+        r["SystemAccentColorDark1"] = Tema.ColorDe(t.AcentoHover, null);
+        r["SystemAccentColorDark2"] = Tema.ColorDe(t.AcentoHover, null);
+        r["SystemAccentColorDark3"] = Tema.ColorDe(t.AcentoHover, null);
+        r["SystemAccentColorLight1"] = Tema.ColorDe(t.Acento, null);
+        r["SystemAccentColorLight2"] = Tema.ColorDe(t.Acento, null);
+        r["SystemAccentColorLight3"] = Tema.ColorDe(t.Acento, null);
 
         // Each call stores new brushes under the same keys; controls bound with DynamicResource
         // pick up the replacement.
@@ -88,8 +88,8 @@ public static class Temas
             r["Dravonix.TextoSec"] = Tema.Pincel("#5B6778", null);
             r["Dravonix.Etiqueta"] = Tema.Pincel("#334155", null);
             // Las tarjetas se distinguen por un borde claro y una sombra suave.
-            r["Dravonix.TarjetaFondo"] = Diagonal(Tema.C("#FFFFFF", 199), Tema.C("#FFFFFF", 107));
-            r["Dravonix.TarjetaBorde"] = Diagonal(Tema.C("#FFFFFF", null), Tema.C("#C9D6EA", 128));
+            r["Dravonix.TarjetaFondo"] = Diagonal(Tema.ColorDe("#FFFFFF", 199), Tema.ColorDe("#FFFFFF", 107));
+            r["Dravonix.TarjetaBorde"] = Diagonal(Tema.ColorDe("#FFFFFF", null), Tema.ColorDe("#C9D6EA", 128));
             // Shadow layers: an inset top highlight, a tight contact shadow and a wide soft one;
             // the hover variant enlarges offsets and blur to lift the card.
             r["Dravonix.TarjetaSombra"] = BoxShadows.Parse("inset 0 1 0 0 #FFFFFFFF, 0 2 4 0 #0F1E3A5F, 0 12 28 -4 #2E1E3A5F");
@@ -110,8 +110,8 @@ public static class Temas
             r["Dravonix.Etiqueta"] = Tema.Pincel("#C3CEDB", null);
             // Superficie is read only here, so every dark theme needs it, while light themes can
             // leave it out.
-            r["Dravonix.TarjetaFondo"] = Diagonal(Tema.C(t.Superficie, 184), Tema.C(t.Superficie, 112));
-            r["Dravonix.TarjetaBorde"] = Diagonal(Tema.C("#FFFFFF", 64), Tema.C("#FFFFFF", 18));
+            r["Dravonix.TarjetaFondo"] = Diagonal(Tema.ColorDe(t.Superficie, 184), Tema.ColorDe(t.Superficie, 112));
+            r["Dravonix.TarjetaBorde"] = Diagonal(Tema.ColorDe("#FFFFFF", 64), Tema.ColorDe("#FFFFFF", 18));
             r["Dravonix.TarjetaSombra"] = BoxShadows.Parse("inset 0 1 0 0 #24FFFFFF, 0 2 4 0 #40000000, 0 12 28 -4 #73000000");
             r["Dravonix.TarjetaSombraHover"] = BoxShadows.Parse("inset 0 1 0 0 #30FFFFFF, 0 4 8 0 #4D000000, 0 20 40 -6 #8C000000");
             r["Dravonix.InfoFondo"] = Tema.Pincel(t.Acento, 48);

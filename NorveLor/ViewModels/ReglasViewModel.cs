@@ -12,12 +12,12 @@ namespace NorveLor.ViewModels;
 /// <summary>Constructor visual de reglas: ¿a quién le mando qué?</summary>
 public partial class ReglasViewModel : PaginaBase
 {
-    private readonly NorveLorApiClient api;
+    private readonly NorveLorApiClient _api;
     private static readonly JsonSerializerOptions Json = new() { Converters = { new JsonStringEnumConverter() } };
 
     public ReglasViewModel(NorveLorApiClient api)
     {
-        this.api = api;
+        _api = api;
         Metodos = Enum.GetValues<MetodoDestinatario>();
         Formatos = Enum.GetValues<FormatoSalida>();
         OpcionesSinClave = Enum.GetValues<PaginasSinClave>();
@@ -64,7 +64,7 @@ public partial class ReglasViewModel : PaginaBase
             // the first rule is selected.
             var recordar = Edicion?.Id;
             Reglas.Clear();
-            foreach (var r in await api.ReglasAsync()) Reglas.Add(r);
+            foreach (var r in await _api.ReglasAsync()) Reglas.Add(r);
             Seleccionada = Reglas.FirstOrDefault(r => r.Id == recordar) ?? Reglas.FirstOrDefault();
         });
     }
@@ -131,7 +131,7 @@ public partial class ReglasViewModel : PaginaBase
 
         await EjecutarAsync(async () =>
         {
-            await api.GuardarReglaAsync(r);
+            await _api.GuardarReglaAsync(r);
             // Whatever Id r carries after saving is written back, so the reload reselects this
             // rule.
             Edicion!.Id = r.Id;
@@ -147,7 +147,7 @@ public partial class ReglasViewModel : PaginaBase
         var nombre = Edicion.Nombre;
         await EjecutarAsync(async () =>
         {
-            await api.EliminarReglaAsync(Edicion.Id);
+            await _api.EliminarReglaAsync(Edicion.Id);
             // With Edicion cleared, the reload selects the first rule instead.
             Edicion = null;
             await CargarAsync();
@@ -170,7 +170,7 @@ public partial class ReglasViewModel : PaginaBase
 
         await EjecutarAsync(async () =>
         {
-            var v = await api.VistaPreviaAsync(Armar(), TextoPrueba);
+            var v = await _api.VistaPreviaAsync(Armar(), TextoPrueba);
             Prueba.Clear();
             foreach (var d in v.Detalle) Prueba.Add(d);
             // Entries whose Correos text starts with '(' are counted as having no address.
